@@ -1,0 +1,1 @@
+namespace P26s2.Properties { static class Resources { } }

@@ -1,0 +1,1 @@
+namespace Fertigungssoftware { class fPasswordEntry {} class fDisayblePasswordActive {} class fProgressBar {} class fDynamicPressure {} class fPasswordChange {} }

@@ -1,0 +1,1 @@
+namespace P26s2 { static class Device { } }
