@@ -5,7 +5,7 @@ namespace P26s2 {
 	public partial class fMain : Form {
 		private void tbRelay2SwitchOff_TextChanged(Object sender, System.EventArgs e) {
 			Int32 i32val = 0;
-			if (CheckCopyInt32Value(ref tbRelay2SwitchOff, 1, true, 0, 30000, out i32val)) {
+			if (CheckCopyInt32Value(ref tbRelay2SwitchOff, 1, true, 0, 30000, ref i32val)) {
 				Device.parameter.user.warnDelayOffMs_R2 = (UInt32) i32val;
 			}
 		}
@@ -106,7 +106,7 @@ namespace P26s2 {
 		private void tbSpanCorrection_TextChanged(Object sender, EventArgs e) {
 			if (!autoUpdate) {
 				float val = 0f;
-				if (CheckCopyFloatValue(ref tbSpanCorrection, 1, true, -5, 5, out val)) {
+				if (CheckCopyFloatValue(ref tbSpanCorrection, 1, true, -5, 5, ref val)) {
 					Device.parameter.user.pDiffCorrection = val;
 				}
 			}
@@ -117,7 +117,7 @@ namespace P26s2 {
 			if (!autoUpdate) {
 
 				float val = 0f;
-				CheckCopyFloatValue(ref tbPTCNormT, 1, 0f, true, Language.translateTemperature(-50), Language.translateTemperature(100), out val, false);
+				CheckCopyFloatValue(ref tbPTCNormT, 1, 0f, true, Language.translateTemperature(-50), Language.translateTemperature(100), ref val, false);
 				Device.parameter.user.radNormT = (float) Language.translateToKelvin(val);
 			}
 		}
@@ -126,7 +126,7 @@ namespace P26s2 {
 			if (!autoUpdate) {
 
 				float val = 0f;
-				CheckCopyFloatValue(ref tbPTCNormPAbs, .01, true, 40000f, 300000f, out val);
+				CheckCopyFloatValue(ref tbPTCNormPAbs, .01, true, 40000f, 300000f, ref val);
 				Device.parameter.user.radNormPAbs = val;
 			}
 		}
@@ -305,7 +305,7 @@ namespace P26s2 {
 
 		private void tbRelay1WarningSoundDuration_TextChanged(Object sender, EventArgs e) {
 			Int32 i32val = 0;
-			if (CheckCopyInt32Value(ref tbRelay1WarningSoundDuration, 1, true, 0, 1000, out i32val)) {
+			if (CheckCopyInt32Value(ref tbRelay1WarningSoundDuration, 1, true, 0, 1000, ref i32val)) {
 				
 				Device.parameter.user.warnSoundLength_R1 = (UInt16) i32val;
 			}
@@ -313,7 +313,7 @@ namespace P26s2 {
 
 		private void tbRelay2WarningSoundDuration_TextChanged(Object sender, EventArgs e) {
 			Int32 i32val = 0;
-			if (CheckCopyInt32Value(ref tbRelay2WarningSoundDuration, 1, true, 0, 1000, out i32val)) {
+			if (CheckCopyInt32Value(ref tbRelay2WarningSoundDuration, 1, true, 0, 1000, ref i32val)) {
 				Device.parameter.user.warnSoundLength_R2 = (UInt16) i32val;
 			}
 		}
@@ -468,7 +468,7 @@ namespace P26s2 {
 		}
 		private void tbLogoutDelay_TextChanged(Object sender, EventArgs e) {
 			Int32 i32val = 0;
-			if (CheckCopyInt32Value(ref tbLogoutDelay, 1, true, 0, 60*24*7, out i32val)) {
+			if (CheckCopyInt32Value(ref tbLogoutDelay, 1, true, 0, 60*24*7, ref i32val)) {
 				Device.parameter.user.inactivityThreshold_ms = (UInt32) (i32val * 60000);
 				tbLogoutDelay.BackColor = System.Drawing.Color.White;
 				errorValues.Remove(tbLogoutDelay.Name);
@@ -654,7 +654,7 @@ namespace P26s2 {
 			float val = 0f;
 			try
 			{
-				if (CheckCopyFloatValue(ref tbPTCTempScalL, 1, deviceDataPresent, Language.translateTemperature(-200), Language.translateTemperature(500), out val) && Convert.ToSingle(tbPTCTempScalL.Text) != Convert.ToSingle(tbPTCTempScalH.Text))
+				if (CheckCopyFloatValue(ref tbPTCTempScalL, 1, deviceDataPresent, Language.translateTemperature(-200), Language.translateTemperature(500), ref val) && Convert.ToSingle(tbPTCTempScalL.Text) != Convert.ToSingle(tbPTCTempScalH.Text))
 				{
 					errorValues.Remove(tbPTCTempScalL.Name);
 				}
@@ -685,7 +685,7 @@ namespace P26s2 {
 			val = 0f;
 			try
 			{
-				if (CheckCopyFloatValue(ref tbPTCTempScalH, 1, deviceDataPresent, Language.translateTemperature(-200), Language.translateTemperature(500), out val) && Convert.ToSingle(tbPTCTempScalL.Text) != Convert.ToSingle(tbPTCTempScalH.Text))
+				if (CheckCopyFloatValue(ref tbPTCTempScalH, 1, deviceDataPresent, Language.translateTemperature(-200), Language.translateTemperature(500), ref val) && Convert.ToSingle(tbPTCTempScalL.Text) != Convert.ToSingle(tbPTCTempScalH.Text))
 				{
 					errorValues.Remove(tbPTCTempScalH.Name);
 				}
@@ -719,7 +719,7 @@ namespace P26s2 {
 			float val = 0f;
 			try
 			{
-				if (CheckCopyFloatValue(ref tbPTCTempScalL, 1, deviceDataPresent, Language.translateTemperature(-200), Language.translateTemperature(500), out val) && Convert.ToSingle(tbPTCTempScalL.Text) != Convert.ToSingle(tbPTCTempScalH.Text))
+				if (CheckCopyFloatValue(ref tbPTCTempScalL, 1, deviceDataPresent, Language.translateTemperature(-200), Language.translateTemperature(500), ref val) && Convert.ToSingle(tbPTCTempScalL.Text) != Convert.ToSingle(tbPTCTempScalH.Text))
 				{
 					if (sender == tbPTCTempScalL)
 					{
@@ -754,7 +754,7 @@ namespace P26s2 {
 			val = 0f;
 			try
 			{
-				if (CheckCopyFloatValue(ref tbPTCTempScalH, 1, deviceDataPresent, Language.translateTemperature(-200), Language.translateTemperature(500), out val) && Convert.ToSingle(tbPTCTempScalL.Text) != Convert.ToSingle(tbPTCTempScalH.Text))
+				if (CheckCopyFloatValue(ref tbPTCTempScalH, 1, deviceDataPresent, Language.translateTemperature(-200), Language.translateTemperature(500), ref val) && Convert.ToSingle(tbPTCTempScalL.Text) != Convert.ToSingle(tbPTCTempScalH.Text))
 				{
 					if (sender == tbPTCTempScalH)
 					{
