@@ -383,6 +383,10 @@ public partial class fMain : Form
 	public fMain()
 	{
 		InitializeComponent();
+		tsmiLangD.Click += (s, e) => SetCulture(LangType.D);
+		tsmiLangE.Click += (s, e) => SetCulture(LangType.E);
+		tsmiLangF.Click += (s, e) => SetCulture(LangType.F);
+		tsmiLangI.Click += (s, e) => SetCulture(LangType.I);
 	}
 
 	protected override void Dispose(bool disposing)

@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace P26s2
+{
+    public partial class fMain : Form
+    {
+        private bool autoUpdate = false;
+        private bool deviceDataPresent = false;
+        private bool connectionActive = false;
+        private bool pwEntered = false;
+        private bool operatingModeChange = false;
+        private bool expanded = false;
+        private bool ModeUser = true;
+        private int LogTime = 0;
+        private float ScaleRad = 1f;
+        private const float CKFaktor = 273.15f;
+
+        private List<Component> changed = new List<Component>();
+        private List<string> errorValues = new List<string>();
+        private List<string> cbRelay1UnitElements = new List<string> { "DifferentialPressure", "ErrorOutput" };
+        private List<string> cbRelay2UnitElements = new List<string> { "DifferentialPressure", "ErrorOutput" };
+        private List<decimal> pressureValues = new List<decimal>();
+        private List<decimal> derivedValues = new List<decimal>();
+        private DataTable PTCList = new DataTable();
+        private clsUpdater update = new clsUpdater();
+
+        private void fMain_Load(object sender, EventArgs e)
+        {
+            dgvPTCList.DataSource = PTCList;
+            SetCulture(LangType.D);
+            tsmiVersionSoftware.Text = "Version " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
+        }
+
+        private void toolStripMenuItem2_Click(object sender, EventArgs e)
+        {
+            MessageBox.Show(Language.GetText("HelpText"), tsmiHelpText.Text);
+        }
+
+        private void tbRelay1PulseDuration_TextChanged(object sender, EventArgs e)
+        {
+            Int32 value = 0;
+            if (CheckCopyInt32Value(ref tbRelay1PulseDuration, 1.0, true, 0, 30000, ref value, false))
+            {
+                Device.parameter.user.lvzPulsOnDuration_MsRelay1 = (UInt32)value;
+            }
+        }
+
+        private void tbRelay1PulsePause_TextChanged(object sender, EventArgs e)
+        {
+            Int32 value = 0;
+            if (CheckCopyInt32Value(ref tbRelay1PulsePause, 1.0, true, 0, 30000, ref value, false))
+            {
+                Device.parameter.user.lvzPulsMinOffDuration_MsRelay1 = (UInt32)value;
+            }
+        }
+
+        private void tbRelay2PulseDuration_TextChanged(object sender, EventArgs e)
+        {
+            Int32 value = 0;
+            if (CheckCopyInt32Value(ref tbRelay2PulseDuration, 1.0, true, 0, 30000, ref value, false))
+            {
+                Device.parameter.user.lvzPulsOnDuration_MsRelay2 = (UInt32)value;
+            }
+        }
+
+        private void tbRelay2PulsePause_TextChanged(object sender, EventArgs e)
+        {
+            Int32 value = 0;
+            if (CheckCopyInt32Value(ref tbRelay2PulsePause, 1.0, true, 0, 30000, ref value, false))
+            {
+                Device.parameter.user.lvzPulsMinOffDuration_MsRelay2 = (UInt32)value;
+            }
+        }
+    }
+}
