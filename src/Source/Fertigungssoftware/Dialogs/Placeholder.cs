@@ -1,1 +1,0 @@
-namespace Fertigungssoftware { class fPasswordEntry {} class fDisayblePasswordActive {} class fProgressBar {} class fDynamicPressure {} class fPasswordChange {} }
