@@ -68,7 +68,7 @@ namespace P26s2
         private static readonly HashSet<string> foreignPorts = new HashSet<string>();
         private static byte[] sentFirmware;
 
-        private static readonly string[] groupNames = { "TEACH", "USER", "LOG", "SWVER" };
+        private static readonly string[] groupNames = ParameterText.GroupNames;
         private static readonly UInt32[] groupMasks = { PAR_TEACH, PAR_USER, PAR_LOG, PAR_SW_VER };
 
         #region connection
@@ -218,7 +218,7 @@ namespace P26s2
                 if ((mask & groupMasks[i]) == 0)
                     continue;
                 string data = Request("READ " + groupNames[i]);
-                if (data == null || !SetGroup(ref parameter, i, data, true))
+                if (data == null || !ParameterText.SetGroup(ref parameter, i, data, true))
                     ok = false;
             }
             return ok;
@@ -232,10 +232,10 @@ namespace P26s2
             {
                 if ((mask & groupMasks[i]) == 0)
                     continue;
-                if (!Command("WRITE " + groupNames[i] + " " + (asDefault ? "1" : "0") + " " + ParameterText.Format(GetGroup(parameter, i))))
+                if (!Command("WRITE " + groupNames[i] + " " + (asDefault ? "1" : "0") + " " + ParameterText.Format(ParameterText.GetGroup(parameter, i))))
                     ok = false;
                 else
-                    CopyGroup(ref device_parameter, parameter, i);
+                    ParameterText.CopyGroup(ref device_parameter, parameter, i);
             }
             return ok;
         }
@@ -263,7 +263,7 @@ namespace P26s2
         {
             for (int i = 0; i < groupNames.Length; i++)
             {
-                object group = GetGroup(parameter, i);
+                object group = ParameterText.GetGroup(parameter, i);
                 PropertyInfo p = group.GetType().GetProperty(name);
                 if (p == null)
                     continue;
@@ -272,8 +272,8 @@ namespace P26s2
                 string value = ParameterText.FormatValue(p.GetValue(group, null));
                 if (!Command("SET " + name + " " + value))
                     return false;
-                SetGroup(ref parameter, i, name + "=" + value);
-                SetGroup(ref device_parameter, i, name + "=" + value);
+                ParameterText.SetGroup(ref parameter, i, name + "=" + value, false);
+                ParameterText.SetGroup(ref device_parameter, i, name + "=" + value, false);
                 return true;
             }
             return false;
@@ -289,40 +289,6 @@ namespace P26s2
             return true;
         }
 
-        private static object GetGroup(ParameterSet set, int index)
-        {
-            switch (index)
-            {
-                case 0: return set.teach;
-                case 1: return set.user;
-                case 2: return set.log;
-                default: return set.swVer;
-            }
-        }
-
-        private static void CopyGroup(ref ParameterSet to, ParameterSet from, int index)
-        {
-            switch (index)
-            {
-                case 0: to.teach = from.teach; break;
-                case 1: to.user = from.user; break;
-                case 2: to.log = from.log; break;
-                default: to.swVer = from.swVer; break;
-            }
-        }
-
-        // requireAll for a group as the device answers it; single values from SET or a file's lines.
-        private static bool SetGroup(ref ParameterSet set, int index, string data, bool requireAll = false)
-        {
-            switch (index)
-            {
-                case 0: return ParameterText.Parse(data, ref set.teach, requireAll);
-                case 1: return ParameterText.Parse(data, ref set.user, requireAll);
-                case 2: return ParameterText.Parse(data, ref set.log, requireAll);
-                default: return ParameterText.Parse(data, ref set.swVer, requireAll);
-            }
-        }
-
         // The *.P26s2 file: one "[group]" line per group, then one "name=value" line per property.
         public static bool WriteParameterFile(string path, bool userOnly)
         {
@@ -332,7 +298,7 @@ namespace P26s2
                 if (userOnly && groupMasks[i] != PAR_USER)
                     continue;
                 sb.Append('[').Append(groupNames[i]).Append(']').AppendLine();
-                sb.Append(ParameterText.Format(GetGroup(parameter, i)).Replace(';', '\n').Replace("\n", Environment.NewLine)).AppendLine();
+                sb.Append(ParameterText.Format(ParameterText.GetGroup(parameter, i)).Replace(';', '\n').Replace("\n", Environment.NewLine)).AppendLine();
             }
             try
             {
@@ -374,7 +340,7 @@ namespace P26s2
                         return false;
                     continue;
                 }
-                if (group < 0 || line.IndexOf('=') <= 0 || !SetGroup(ref read, group, line))
+                if (group < 0 || line.IndexOf('=') <= 0 || !ParameterText.SetGroup(ref read, group, line, false))
                     return false;
                 any |= !userOnly || groupMasks[group] == PAR_USER;
             }

@@ -173,6 +173,43 @@ namespace P26s2
     // One group as text: "name=value;name=value", numbers in the invariant culture.
     public static class ParameterText
     {
+        // The groups of ParameterSet by index, as named on the wire and in the *.P26s2 file.
+        public static readonly string[] GroupNames = { "TEACH", "USER", "LOG", "SWVER" };
+
+        public static object GetGroup(ParameterSet set, int index)
+        {
+            switch (index)
+            {
+                case 0: return set.teach;
+                case 1: return set.user;
+                case 2: return set.log;
+                default: return set.swVer;
+            }
+        }
+
+        public static void CopyGroup(ref ParameterSet to, ParameterSet from, int index)
+        {
+            switch (index)
+            {
+                case 0: to.teach = from.teach; break;
+                case 1: to.user = from.user; break;
+                case 2: to.log = from.log; break;
+                default: to.swVer = from.swVer; break;
+            }
+        }
+
+        // requireAll for a group as the device answers it; single values from SET or a file's lines.
+        public static bool SetGroup(ref ParameterSet set, int index, string data, bool requireAll)
+        {
+            switch (index)
+            {
+                case 0: return Parse(data, ref set.teach, requireAll);
+                case 1: return Parse(data, ref set.user, requireAll);
+                case 2: return Parse(data, ref set.log, requireAll);
+                default: return Parse(data, ref set.swVer, requireAll);
+            }
+        }
+
         public static string Format(object group)
         {
             StringBuilder sb = new StringBuilder();
