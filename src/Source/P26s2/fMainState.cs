@@ -32,7 +32,9 @@ namespace P26s2
         private void fMain_Load(object sender, EventArgs e)
         {
             dgvPTCList.DataSource = PTCList;
+            autoUpdate = true;
             SetCulture(LangType.D);
+            autoUpdate = false;
             tsmiVersionSoftware.Text = "Version " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
         }
 
