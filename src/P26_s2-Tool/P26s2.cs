@@ -662,7 +662,7 @@ namespace P26s2
             }
             else if (cbRelay1Unit.SelectedIndex == cbRelay1Unit.Items.IndexOf(Language.GetText("AbsolutePressure")))
             {
-                Language.Relais1OutputType = SelectedOutputType.Temperature;
+                Language.Relais1OutputType = SelectedOutputType.AbsolutePressure;
                 tbRelay1Value.Text = (Device.parameter.user.warnLevel_R1).ToString();
                 tbRelay1Hyster.Text = (Device.parameter.user.warnHyst_R1).ToString();
             }
