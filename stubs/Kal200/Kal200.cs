@@ -2,9 +2,10 @@
 // It reads commands on stdin (ended by "\r" or "\n") and answers on stdout, each answer ended by "\r";
 // run.sh links it with socat to a pseudo-terminal /dev/ttyUSB<n>. It simulates the pressure moving to the
 // set point, venting and zeroing over time, and logs each command with its answer.
+// Modes MB hold, MS control to >PS (speed >PP in %), ME vent, MZ vent 2 s and take that as zero (>PZ, taken off IP).
 // Usage: mono Kal200.exe <range> <logfile> [<port link to watch>]
 // Mono's SerialPort.ReadExisting waits ReadTimeout and throws when nothing is pending, and find_Kals calls it
-// right after Open: so when its port is opened and nothing comes within 100 ms, it announces itself with its RV line.
+// right after Open: so when its port is first opened and nothing comes within 100 ms, it announces itself with its RV line.
 using System;
 using System.Diagnostics;
 using System.Globalization;
