@@ -31,6 +31,8 @@ namespace P26s2
 
         private void fMain_Load(object sender, EventArgs e)
         {
+            PTCList.Columns.Add("Druck", typeof(float));
+            PTCList.Columns.Add("NameRad", typeof(float));
             dgvPTCList.DataSource = PTCList;
             autoUpdate = true;
             SetCulture(LangType.D);
