@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace P26s2.Tests
+{
+    static class Repo
+    {
+        public static readonly string Root = FindRoot();
+
+        static string FindRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+
+        // Starts a program under socat on a pseudo-terminal linked at the given port, as stubs/*/run.sh do.
+        public static Process OnPty(string link, string exe, string args)
+        {
+            if (File.Exists(link) || Directory.Exists(link)) File.Delete(link);
+            var psi = new ProcessStartInfo("socat", $"PTY,link={link},raw,echo=0 \"EXEC:mono {exe} {args}\"") { UseShellExecute = false };
+            Process p = Process.Start(psi);
+            for (int i = 0; i < 100 && !File.Exists(link); i++) Thread.Sleep(50);
+            return p;
+        }
+
+        public static void Stop(Process p, string link)
+        {
+            if (p == null || p.HasExited) return;
+            Process.Start("kill", "-TERM " + p.Id).WaitForExit();
+            p.WaitForExit(5000);
+            for (int i = 0; i < 100 && File.Exists(link); i++) Thread.Sleep(50);
+        }
+    }
+
+    // The transmitter stand-in of stubs/Transmitter on /dev/ttyACM0, with its values and state files.
+    sealed class Transmitter : IDisposable
+    {
+        public const string Link = "/dev/ttyACM0";
+        public readonly string ValuesFile = Path.GetTempFileName();
+        public readonly string StateFile = Path.GetTempFileName();
+        Process socat;
+
+        public Transmitter(string values = "")
+        {
+            File.WriteAllText(ValuesFile, values);
+            string exe = Path.Combine(Repo.Root, "stubs/Transmitter/bin/Debug/net48/Transmitter.exe");
+            socat = Repo.OnPty(Link, exe, ValuesFile + " " + StateFile);
+        }
+
+        public void SetValues(string values) { File.WriteAllText(ValuesFile, values); }
+
+        public string State { get { return File.ReadAllText(StateFile); } }
+
+        public void Dispose()
+        {
+            Repo.Stop(socat, Link);
+            Device.DeInit();
+        }
+    }
+
+    // fMain as Program starts it, with its private handlers and fields at hand; message boxes and
+    // dialogs that its handlers open are answered by a timer on the same thread.
+    sealed class Ui : IDisposable
+    {
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+        public readonly fMain Form;
+        public readonly List<string> Messages = new List<string>();
+        public Func<Form, bool> OnDialog;
+        readonly System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 50 };
+
+        public Ui()
+        {
+            Form = new fMain();
+            closer.Tick += Answer;
+            closer.Start();
+            Form.Show();
+            Get<System.Windows.Forms.Timer>("timer1").Enabled = false;
+            Application.DoEvents();
+        }
+
+        void Answer(object sender, EventArgs e)
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (f == Form || !f.Visible) continue;
+                FieldInfo text = f.GetType().GetField("msgbox_text", Any);
+                if (text != null)
+                {
+                    Messages.Add((string)text.GetValue(f));
+                    f.DialogResult = DialogResult.OK;
+                }
+                else if (OnDialog == null || !OnDialog(f))
+                {
+                    f.DialogResult = DialogResult.Cancel;
+                }
+            }
+        }
+
+        public T Get<T>(string field) { return (T)typeof(fMain).GetField(field, Any).GetValue(Form); }
+
+        public void Set(string field, object value) { typeof(fMain).GetField(field, Any).SetValue(Form, value); }
+
+        // Calls a handler (sender and EventArgs where it takes them) or any other method of fMain.
+        public object Call(string method, params object[] args)
+        {
+            MethodInfo m = typeof(fMain).GetMethods(Any).First(x => x.Name == method && (args.Length > 0 || x.GetParameters().Length == 0 || x.GetParameters().Length == 2));
+            if (args.Length == 0 && m.GetParameters().Length == 2) args = new object[] { null, EventArgs.Empty };
+            try { return m.Invoke(Form, args); }
+            catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+
+        // One tick of the main timer, which connects, reads on connect and charts the values.
+        public void Tick()
+        {
+            Call("timer1_Tick");
+            Get<System.Windows.Forms.Timer>("timer1").Enabled = false;
+            Application.DoEvents();
+        }
+
+        public void Connect()
+        {
+            Get<CheckBox>("cbRefreshOnConnect").Checked = true;
+            for (int i = 0; i < 10 && !Get<bool>("connectionActive"); i++) Tick();
+        }
+
+        public void Dispose()
+        {
+            closer.Stop();
+            Form.Close();
+            Form.Dispose();
+            Application.DoEvents();
+        }
+    }
+}
