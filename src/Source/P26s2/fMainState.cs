@@ -34,6 +34,8 @@ namespace P26s2
             PTCList.Columns.Add("Druck", typeof(float));
             PTCList.Columns.Add("NameRad", typeof(float));
             dgvPTCList.DataSource = PTCList;
+            Device.parameter.user.unitRad = (UInt16)visoUnitRad.VolumeStream;
+            Device.parameter.user.radListValuesCnt = 2;
             autoUpdate = true;
             SetCulture(LangType.D);
             autoUpdate = false;
