@@ -94,7 +94,7 @@ namespace P26s2
             string[] names = SerialPort.GetPortNames();
             foreignPorts.IntersectWith(names);
             List<string> order = new List<string>(names);
-            order.Sort((a, b) => (b.Contains("ACM") ? 1 : 0) - (a.Contains("ACM") ? 1 : 0));
+            order.Sort((a, b) => a.Contains("ACM") != b.Contains("ACM") ? (a.Contains("ACM") ? -1 : 1) : string.CompareOrdinal(a, b));
 
             foreach (string name in order)
             {
