@@ -105,6 +105,19 @@ namespace P26s2.Tests
             }
         }
 
+        // Answers the file dialog held in the given field of fMain as a user does: the file name typed into
+        // its name box, then its open/save button (Mono's own FileDialog form; closing that form otherwise cancels).
+        public void AnswerFile(string dialog, string fileName)
+        {
+            FileDialog d = Get<FileDialog>(dialog);
+            OnDialog = f =>
+            {
+                ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", Any).GetValue(d)).Text = fileName;
+                ((Button)typeof(FileDialog).GetField("openSaveButton", Any).GetValue(d)).PerformClick();
+                return true;
+            };
+        }
+
         public T Get<T>(string field) { return (T)typeof(fMain).GetField(field, Any).GetValue(Form); }
 
         public void Set(string field, object value) { typeof(fMain).GetField(field, Any).SetValue(Form, value); }
