@@ -34,6 +34,8 @@ namespace P26s2
             PTCList.Columns.Add("Druck", typeof(float));
             PTCList.Columns.Add("NameRad", typeof(float));
             dgvPTCList.DataSource = PTCList;
+            // Mono's DataView drops the list events after a Clear while the grid edits one of its rows (EditOnEnter), so the grid would miss rows: end that edit first.
+            PTCList.TableClearing += (s, e) => dgvPTCList.EndEdit();
             Device.parameter.user.unitRad = (UInt16)visoUnitRad.VolumeStream;
             Device.parameter.user.radListValuesCnt = 2;
             autoUpdate = true;
