@@ -9,7 +9,7 @@ namespace P26s2
 {
     public partial class fMain : Form
     {
-        private bool autoUpdate = false;
+        private bool autoUpdate = true;
         private bool deviceDataPresent = false;
         private bool connectionActive = false;
         private bool pwEntered = false;
@@ -38,9 +38,8 @@ namespace P26s2
             PTCList.TableClearing += (s, e) => dgvPTCList.EndEdit();
             Device.parameter.user.unitRad = (UInt16)visoUnitRad.VolumeStream;
             Device.parameter.user.radListValuesCnt = 2;
-            autoUpdate = true;
             SetCulture(LangType.D);
-            autoUpdate = false;
+            Shown += (s, a) => autoUpdate = false;
             tsmiVersionSoftware.Text = "Version " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
         }
 
