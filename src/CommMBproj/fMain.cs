@@ -498,6 +498,7 @@ namespace P26s2
         private void cbRad_CheckedChanged(object sender, EventArgs e)
         {
             gbRad.Visible = cbRad.Checked;
+            if (cbRad.Checked) Device.parameter.user.configFlagsUser |= ((UInt64)1 << 5);
 
             if (cbRad.Checked)
             {
