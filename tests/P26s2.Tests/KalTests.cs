@@ -33,7 +33,7 @@ namespace P26s2.Tests
         }
 
         // A calibrator on Link that answers every command with one line, ended by "\r" as a KAL200 does.
-        static Process Answering(string line)
+        internal static Process Answering(string line)
         {
             string script = Path.GetTempFileName();
             File.WriteAllText(script, "while read c; do printf '" + line + "\\r'; done\n");
