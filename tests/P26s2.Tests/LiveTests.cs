@@ -99,8 +99,8 @@ namespace P26s2.Tests
         static void Replug(Ui ui)
         {
             File.Move(Transmitter.Link, "/dev/p26s2-unplugged");
-            ui.Tick();
-            File.Move("/dev/p26s2-unplugged", Transmitter.Link);
+            try { ui.Tick(); }
+            finally { File.Move("/dev/p26s2-unplugged", Transmitter.Link); }
         }
 
         static bool Press(Form f, string button, params string[] boxAndText)
