@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -128,7 +129,7 @@ namespace P26s2.Tests
             MethodInfo m = typeof(fMain).GetMethods(Any).First(x => x.Name == method && (args.Length > 0 || x.GetParameters().Length == 0 || x.GetParameters().Length == 2));
             if (args.Length == 0 && m.GetParameters().Length == 2) args = new object[] { null, EventArgs.Empty };
             try { return m.Invoke(Form, args); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
+            catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
         }
 
         // One tick of the main timer, which connects, reads on connect and charts the values.
