@@ -38,6 +38,7 @@ namespace P26s2
             PTCList.TableClearing += (s, e) => dgvPTCList.EndEdit();
             Device.parameter.user.unitRad = (UInt16)visoUnitRad.VolumeStream;
             Device.parameter.user.radListValuesCnt = 2;
+            RefreshPTCList();
             SetCulture(LangType.D);
             Shown += (s, a) => autoUpdate = false;
             tsmiVersionSoftware.Text = "Version " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
