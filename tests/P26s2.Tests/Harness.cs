@@ -80,6 +80,14 @@ namespace P26s2.Tests
 
         public Ui()
         {
+            // a fresh program: no device data or ranges left from an earlier window
+            Device.parameter = Device.device_parameter = new ParameterSet();
+            Device.actualValues = new ActualValues();
+            Device.actualInternalValues = new ActualInternalValues();
+            Device.P26Status = new StatusValues();
+            Device.lvzData = new LvzValues();
+            Language.RangeD = double.NaN;
+            Language.RangeRadMin = Language.RangeRadMax = float.NaN;
             Form = new fMain();
             closer.Tick += Answer;
             closer.Start();
