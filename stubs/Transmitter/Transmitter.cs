@@ -66,7 +66,7 @@ namespace P26s2.Stubs
                 Console.Error.WriteLine("usage: Transmitter.exe <valuesfile> [<statefile>]");
                 return 2;
             }
-            Transmitter t = new Transmitter(args[0], args.Length > 1 ? args[1] : null);
+            Transmitter t = new Transmitter(args[0], args.Length > 1 && args[1] != "" ? args[1] : null);
             StreamReader input = new StreamReader(Console.OpenStandardInput(), Encoding.ASCII);
             StreamWriter output = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false));
             output.NewLine = "\n";
