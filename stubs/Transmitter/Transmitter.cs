@@ -114,7 +114,7 @@ namespace P26s2.Stubs
             p.teach.dateCode = 1124;
             p.teach.serNo = 4711;
             p.teach.varNo = 10203;
-            p.user.configFlagsUser = (1UL << 0) | (1UL << 12) | (1UL << 13) | (1UL << 30) | (1UL << 31) | (1UL << 34);
+            p.user.configFlagsUser = (1UL << 0) | (1UL << 12) | (1UL << 13) | (1UL << 28) | (1UL << 29) | (1UL << 30) | (1UL << 31) | (1UL << 34);
             p.user.unitRad = 0x1000;
             p.user.filterMs = 1000;
             p.user.scaleOutVoltage_Max = 1000;

@@ -28,7 +28,7 @@ namespace P26s2.Tests
                 ui.Get<TabControl>("tcMain").SelectedTab = ui.Get<TabPage>("tpIntern1");
                 Assert.Contains("serNo: 4711", ui.Get<ListBox>("lbParList").Items.Cast<string>());
                 CheckedListBox userFlags = ui.Get<CheckedListBox>("clbUserFlags");
-                Assert.Equal(new[] { 0, 12, 13, 30, 31, 34 }, userFlags.CheckedIndices.Cast<int>());
+                Assert.Equal(new[] { 0, 12, 13, 28, 29, 30, 31, 34 }, userFlags.CheckedIndices.Cast<int>());
 
                 // one parameter by name
                 ui.Get<ComboBox>("cbParSelect").SelectedItem = "warnLevel_R1";
@@ -42,7 +42,7 @@ namespace P26s2.Tests
                 userFlags.SelectedIndex = 2;
                 ui.Get<CheckBox>("cbParParUser").Checked = true;
                 ui.Get<Button>("bParSendAll").PerformClick();
-                Assert.Equal(Bit(0) | Bit(2) | Bit(12) | Bit(13) | Bit(30) | Bit(31) | Bit(34), ulong.Parse(Stored(t, "current.USER", "configFlagsUser")));
+                Assert.Equal(Bit(0) | Bit(2) | Bit(12) | Bit(13) | Bit(28) | Bit(29) | Bit(30) | Bit(31) | Bit(34), ulong.Parse(Stored(t, "current.USER", "configFlagsUser")));
                 Assert.NotEqual(Stored(t, "current.USER", "configFlagsUser"), Stored(t, "default.USER", "configFlagsUser"));
                 ui.Call("button1_Click"); // bSendDefault's handler: the designer hides that button
                 Assert.Equal(Stored(t, "current.USER", "configFlagsUser"), Stored(t, "default.USER", "configFlagsUser"));

@@ -57,6 +57,7 @@ namespace P26s2.Tests
                 ui.Connect();
                 ui.Tick();
                 Assert.True(ui.Get<Button>("bSendSettings").Enabled, "the set read on connect is correct and can be sent");
+                Assert.NotEqual(Color.LightBlue, ui.Get<Button>("bSendSettings").BackColor);
                 ui.Get<ComboBox>("cbUnitD").SelectedIndex = 2;
                 ui.Tick();
                 Assert.Equal("[mbar]", ui.Get<Label>("lbUScaleUpperUnit").Text);
@@ -71,6 +72,8 @@ namespace P26s2.Tests
                 ui.Get<RadioButton>("rbIOut420").Checked = true;
                 Enter(ui, "tbIScaleUpper", "10");
                 Enter(ui, "tbIScaleLower", "-2");
+                ui.Tick();
+                Assert.Equal(Color.LightBlue, ui.Get<Button>("bSendSettings").BackColor);
 
                 ui.Call("bSendSettings_Click");
                 Assert.Equal(Language.GetText("ParameterGeschriebenOK"), ui.Messages.Last());
