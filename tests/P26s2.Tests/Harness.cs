@@ -23,11 +23,11 @@ namespace P26s2.Tests
             return dir;
         }
 
-        // Starts a program under socat on a pseudo-terminal linked at the given port, as stubs/*/run.sh do.
-        public static Process OnPty(string link, string exe, string args)
+        // Starts a command under socat on a pseudo-terminal linked at the given port, as stubs/*/run.sh do.
+        public static Process OnPty(string link, string command)
         {
             if (File.Exists(link) || Directory.Exists(link)) File.Delete(link);
-            var psi = new ProcessStartInfo("socat", $"PTY,link={link},raw,echo=0 \"EXEC:mono {exe} {args}\"") { UseShellExecute = false };
+            var psi = new ProcessStartInfo("socat", $"PTY,link={link},raw,echo=0 \"EXEC:{command}\"") { UseShellExecute = false };
             Process p = Process.Start(psi);
             for (int i = 0; i < 100 && !File.Exists(link); i++) Thread.Sleep(50);
             return p;
@@ -54,7 +54,7 @@ namespace P26s2.Tests
         {
             File.WriteAllText(ValuesFile, values);
             string exe = Path.Combine(Repo.Root, "stubs/Transmitter/bin/Debug/net48/Transmitter.exe");
-            socat = Repo.OnPty(Link, exe, ValuesFile + " " + StateFile);
+            socat = Repo.OnPty(Link, "mono " + exe + " " + ValuesFile + " " + StateFile);
         }
 
         public void SetValues(string values) { File.WriteAllText(ValuesFile, values); }

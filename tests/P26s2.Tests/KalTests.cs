@@ -37,17 +37,14 @@ namespace P26s2.Tests
         {
             string script = Path.GetTempFileName();
             File.WriteAllText(script, "while read c; do printf '" + line + "\\r'; done\n");
-            var psi = new ProcessStartInfo("socat", $"PTY,link={Link},raw,echo=0 \"EXEC:sh {script}\"") { UseShellExecute = false };
-            Process p = Process.Start(psi);
-            for (int i = 0; i < 100 && !File.Exists(Link); i++) Thread.Sleep(50);
-            return p;
+            return Repo.OnPty(Link, "sh " + script);
         }
 
         [Fact]
         public void FindsTheCalibratorSetsAPressureZeroesAndVents()
         {
             string log = Path.GetTempFileName();
-            Process kal200 = Repo.OnPty(Link, Path.Combine(Repo.Root, "stubs/Kal200/bin/Debug/net48/Kal200.exe"), "10 " + log + " " + Link);
+            Process kal200 = Repo.OnPty(Link, "mono " + Path.Combine(Repo.Root, "stubs/Kal200/bin/Debug/net48/Kal200.exe") + " 10 " + log + " " + Link);
             try
             {
                 WithKal(kal =>
