@@ -422,16 +422,14 @@ namespace P26s2.Stubs
             if (!bootloader && Flag(u, 41))
             {
                 operatingMinutes += minutes;
-                if (!float.IsNaN(rad) && rad > 0)
+                if (rad > 0)
                     flowSum += rad * minutes / 60;
             }
         }
 
-        // The derived value: from the table (flag 6) or k * sqrt(dp); none without flag 5.
+        // The derived value, in whatever mode (flag 5) the device is: from the table (flag 6) or k * sqrt(dp).
         static float Rad(float p, UserGroup u)
         {
-            if (!Flag(u, 5))
-                return float.NaN;
             if (Math.Abs(p) < u.lvzSupp / 100 * Math.Abs(u.pDiffScale_19 - u.pDiffScale_0))
                 return 0;
             if (!Flag(u, 6))
