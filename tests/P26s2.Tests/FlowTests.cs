@@ -54,11 +54,15 @@ namespace P26s2.Tests
         [Fact]
         public void FlowModeUnitKFactorTableAndChartReachTheTransmitter()
         {
-            using (var t = new Transmitter())
+            using (var t = new Transmitter("pressure_pa=250\n"))
             using (var ui = new Ui())
             {
                 ui.Connect();
-                ui.Get<RadioButton>("rbRadVS").Checked = true;
+                // the mode picked, not sent: the live values show the transmitter's derived value from its own k = 1
+                RadioButton volumeFlow = ui.Get<RadioButton>("rbRadVS");
+                volumeFlow.Checked = true;
+                ui.Tick();
+                Assert.Equal("15,81", ui.Get<TextBox>("tbDerivedValue").Text);
                 ui.Get<ComboBox>("cbUnitRad").SelectedIndex = 1;
                 ui.Get<TextBox>("tbRadKFactor").Text = "2";
                 Chart chart = ui.Get<Chart>("cRad");
@@ -69,9 +73,15 @@ namespace P26s2.Tests
                 Assert.InRange(points.Last().XValue, 1190, 1200);
                 Assert.All(points, p => Assert.Equal(2 * Math.Sign(p.XValue) * Math.Sqrt(Math.Abs(p.XValue)), p.YValues[0], 2));
 
-                // 100 Pa measured with 30 m³/h: k = 30 / sqrt(100)
-                ui.OnDialog = f => Input.Ok(f, "tbPressure", "100", "tbValue", "30");
+                // 100 Pa measured with 30 m³/h: k = 30 / sqrt(100); the main timer, which goes on while the dialog
+                // is open, keeps the unsent edits
+                ui.OnDialog = f =>
+                {
+                    ui.Tick();
+                    return Input.Ok(f, "tbPressure", "100", "tbValue", "30");
+                };
                 ui.Call("btStaticPressure_Click");
+                Assert.True(volumeFlow.Checked);
                 Assert.Equal("3", ui.Get<TextBox>("tbRadKFactor").Text);
                 Assert.Equal(3 * Math.Sqrt(points.Last().XValue), points.Last().YValues[0], 3);
 
@@ -89,6 +99,8 @@ namespace P26s2.Tests
                 Assert.Equal("3", Input.User(t, "radListValuesCnt"));
                 Assert.Equal("500", Input.User(t, "pDiffScale_1"));
                 Assert.Equal("60", Input.User(t, "radScale_1"));
+                ui.Tick();
+                Assert.Equal("30", ui.Get<TextBox>("tbDerivedValue").Text);
             }
         }
 

@@ -367,7 +367,8 @@ namespace P26s2
                 }
                 else
                 {
-                    if (!gbDeviceSettings.Enabled)
+                    //settings were disabled for the bootloader, not by a dialog holding the window (Mono disables the window then)
+                    if (!gbDeviceSettings.Enabled && this.Enabled)
                     {
                         getDeviceData();
 
