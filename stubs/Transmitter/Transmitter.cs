@@ -379,8 +379,10 @@ namespace P26s2.Stubs
             float ohm = mA ? 0 : r0 * (1 + 3.9083e-3f * t - 5.775e-7f * t * t);
             if (mA && u.extTemperatureScale_20 != u.extTemperatureScale_0)
                 act.currentTemperatureExt_mA = 20 * (t - u.extTemperatureScale_0) / (u.extTemperatureScale_20 - u.extTemperatureScale_0);
-            float vOut = Fraction(Source(u, 36, 37, 42, p, rad, t, pAbs), u.scaleOutVoltage_Min, u.scaleOutVoltage_Max);
-            float iOut = Fraction(Source(u, 32, 33, 43, p, rad, t, pAbs), u.scaleOutCurrent_Min, u.scaleOutCurrent_Max);
+            Language.UnitD = u.unit;
+            Language.UnitTemperature = u.unitTemperature;
+            float vOut = Fraction(Source(u, 36, 37, 43, p, rad, t, pAbs), u.scaleOutVoltage_Min, u.scaleOutVoltage_Max);
+            float iOut = Fraction(Source(u, 32, 33, 44, p, rad, t, pAbs), u.scaleOutCurrent_Min, u.scaleOutCurrent_Max);
             float vLow = Flag(u, 35) ? 2 : 0;
             float iLow = Flag(u, 31) ? 4 : 0;
             act.UOut_V = Flag(u, 34) ? vLow + vOut * (10 - vLow) : 0;
@@ -452,13 +454,15 @@ namespace P26s2.Stubs
             return Math.Abs(p - x[0]) < Math.Abs(p - x[n - 1]) ? y[0] : y[n - 1];
         }
 
+        // An output's source in the unit in which the program sends its scale: the shown pressure unit
+        // (Language.UnitD), hPa for the absolute pressure, the shown temperature unit, the derived value as it is.
         static float Source(UserGroup u, int radBit, int tempBit, int absBit, float p, float rad, float t, float pAbs)
         {
             if (Flag(u, radBit))
                 return rad;
             if (Flag(u, tempBit))
-                return t;
-            return Flag(u, absBit) ? pAbs : p;
+                return Language.translateTemperature(t);
+            return Flag(u, absBit) ? pAbs / 100 : (float)(p * Language.ScaleD);
         }
 
         static float Fraction(float value, float min, float max)

@@ -85,6 +85,40 @@ namespace P26s2.Tests
                 Assert.Equal("10", Stored(t, "saved.USER", "scaleOutCurrent_Max"));
                 Assert.Equal("-2", Stored(t, "saved.USER", "scaleOutCurrent_Min"));
                 Assert.True(Flag(t, 35) && Flag(t, 31));
+
+                // 2,5 mbar, 1,5 % span correction: 2,5375 mbar on 2..10 V over 0..8 mbar and on 4..20 mA over -2..10 mbar
+                ui.Tick();
+                Assert.Equal("4,54", ui.Get<TextBox>("tbCurrentVoltage").Text);
+                Assert.Equal("10,05", ui.Get<TextBox>("tbCurrentCurrent").Text);
+            }
+        }
+
+        // An output scales its source in the unit in which its range is entered: absolute pressure in hPa, temperature in °F.
+        [Fact]
+        public void OutputsScaleAbsolutePressureAndTemperatureInTheShownUnits()
+        {
+            using (var ui = new Ui())
+            using (new Transmitter("pressure_pa=250\ntemperature_C=20\n"))
+            {
+                ui.Connect();
+                ui.Get<RadioButton>("rbRadVS").Checked = true;
+                Input.Pick(ui, "cbPTComp", 2);
+                ui.Get<ComboBox>("cbUnitTemp").SelectedIndex = (int)unitTemp.Fahrenheit;
+                ui.Get<ComboBox>("cbUOutUnit").SelectedIndex = 3;
+                Enter(ui, "tbUScaleUpper", "2000");
+                ui.Call("bSendSettings_Click");
+                ui.Tick();
+                // 1013,25 hPa of 0..2000 hPa on 0..10 V; the current output stays on 250 Pa of 0..1000 Pa on 4..20 mA
+                Assert.Equal("5,07", ui.Get<TextBox>("tbCurrentVoltage").Text);
+                Assert.Equal("8", ui.Get<TextBox>("tbCurrentCurrent").Text);
+
+                ui.Get<ComboBox>("cbUOutUnit").SelectedIndex = 2;
+                Enter(ui, "tbUScaleUpper", "212");
+                Enter(ui, "tbUScaleLower", "32");
+                ui.Call("bSendSettings_Click");
+                ui.Tick();
+                // 68 °F of 32..212 °F
+                Assert.Equal("2", ui.Get<TextBox>("tbCurrentVoltage").Text);
             }
         }
 
