@@ -78,6 +78,25 @@ namespace P26s2.Tests
             }
         }
 
+        // Once the mandatory update is done, the next tick reads the settings that the bootloader held back.
+        [Fact]
+        public void AfterTheMandatoryUpdateTheSettingsAreRead()
+        {
+            WriteHwu(3000, null, null);
+            using (var ui = new Ui())
+            using (new Transmitter("bootloader=1\n"))
+            {
+                ui.Connect();
+                Assert.NotEqual(1000u, Device.parameter.user.filterMs);
+                Select(ui);
+                Update(ui);
+                ui.Tick();
+                Assert.False(ui.Get<Label>("lMandatoryUpdate").Visible);
+                Assert.True(ui.Get<GroupBox>("gbDeviceSettings").Enabled);
+                Assert.Equal("1000", ui.Get<TextBox>("tbFilter").Text);
+            }
+        }
+
         [Theory]
         [InlineData("2.0.1", null, "This update requires a newer version of this tool. Minimum Version: 2.0.1")]
         [InlineData(null, "1.9", "This update is to old for this version of the tool. Maximum Version: 1.9")]
