@@ -115,10 +115,14 @@ namespace P26s2.Tests
                 ui.Get<ComboBox>("cbUOutUnit").SelectedIndex = 2;
                 Enter(ui, "tbUScaleUpper", "212");
                 Enter(ui, "tbUScaleLower", "32");
+                ui.Get<ComboBox>("cbIOutUnit").SelectedIndex = 2;
+                Enter(ui, "tbIScaleUpper", "212");
+                Enter(ui, "tbIScaleLower", "32");
                 ui.Call("bSendSettings_Click");
                 ui.Tick();
-                // 68 °F of 32..212 °F
+                // 68 °F of 32..212 °F; the current output on temperature keeps its 4..20 mA
                 Assert.Equal("2", ui.Get<TextBox>("tbCurrentVoltage").Text);
+                Assert.Equal("7,2", ui.Get<TextBox>("tbCurrentCurrent").Text);
             }
         }
 

@@ -566,7 +566,7 @@ namespace P26s2
                 Device.parameter.user.configFlagsUser &= (~0x0000000100000000ul) & UInt64.MaxValue;
                 Device.parameter.user.configFlagsUser |= 0x0000000200000000ul;
                 Device.parameter.user.configFlagsUser &= (~0x0000100000000000ul) & UInt64.MaxValue;
-                if ((Device.parameter.user.configFlagsUser & 0x0000000080000000ul) > 0)
+                if ((Device.parameter.user.configFlagsUser & 0x0000000080000000ul) == 0)
                     rbIOut020.Checked = true;
                 else
                     rbIOut420.Checked = true;
@@ -587,7 +587,7 @@ namespace P26s2
                 Device.parameter.user.configFlagsUser &= (~0x0000000100000000ul) & UInt64.MaxValue;
                 Device.parameter.user.configFlagsUser &= (~0x0000000200000000ul) & UInt64.MaxValue;
                 Device.parameter.user.configFlagsUser |= 0x0000100000000000ul;
-                if ((Device.parameter.user.configFlagsUser & 0x0000000080000000ul) > 0)
+                if ((Device.parameter.user.configFlagsUser & 0x0000000080000000ul) == 0)
                     rbIOut020.Checked = true;
                 else
                     rbIOut420.Checked = true;
