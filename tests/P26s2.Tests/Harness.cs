@@ -68,15 +68,55 @@ namespace P26s2.Tests
         }
     }
 
+    // Answers the message boxes and dialogs that code on this thread opens, from a timer on the same thread:
+    // a message box with OK, keeping its text; any other window but the main one through OnDialog, else cancelled.
+    sealed class Dialogs : IDisposable
+    {
+        public readonly List<string> Messages = new List<string>();
+        public Func<Form, bool> OnDialog;
+        readonly Form main;
+        readonly System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 50 };
+
+        public Dialogs(Form main = null)
+        {
+            this.main = main;
+            closer.Tick += Answer;
+            closer.Start();
+        }
+
+        void Answer(object sender, EventArgs e)
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (f == main || !f.Visible) continue;
+                FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                if (text != null)
+                {
+                    Messages.Add((string)text.GetValue(f));
+                    f.DialogResult = DialogResult.OK;
+                }
+                else if (OnDialog == null || !OnDialog(f))
+                {
+                    f.DialogResult = DialogResult.Cancel;
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            closer.Stop();
+        }
+    }
+
     // fMain as Program starts it, with its private handlers and fields at hand; message boxes and
     // dialogs that its handlers open are answered by a timer on the same thread.
     sealed class Ui : IDisposable
     {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         public readonly fMain Form;
-        public readonly List<string> Messages = new List<string>();
-        public Func<Form, bool> OnDialog;
-        readonly System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 50 };
+        readonly Dialogs dialogs;
+        public List<string> Messages { get { return dialogs.Messages; } }
+        public Func<Form, bool> OnDialog { set { dialogs.OnDialog = value; } }
 
         public Ui()
         {
@@ -89,29 +129,10 @@ namespace P26s2.Tests
             Language.RangeD = double.NaN;
             Language.RangeRadMin = Language.RangeRadMax = float.NaN;
             Form = new fMain();
-            closer.Tick += Answer;
-            closer.Start();
+            dialogs = new Dialogs(Form);
             Form.Show();
             Get<System.Windows.Forms.Timer>("timer1").Enabled = false;
             Application.DoEvents();
-        }
-
-        void Answer(object sender, EventArgs e)
-        {
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-            {
-                if (f == Form || !f.Visible) continue;
-                FieldInfo text = f.GetType().GetField("msgbox_text", Any);
-                if (text != null)
-                {
-                    Messages.Add((string)text.GetValue(f));
-                    f.DialogResult = DialogResult.OK;
-                }
-                else if (OnDialog == null || !OnDialog(f))
-                {
-                    f.DialogResult = DialogResult.Cancel;
-                }
-            }
         }
 
         // Answers the file dialog held in the given field of fMain as a user does: the file name typed into
@@ -156,7 +177,7 @@ namespace P26s2.Tests
 
         public void Dispose()
         {
-            closer.Stop();
+            dialogs.Dispose();
             Form.Close();
             Form.Dispose();
             Application.DoEvents();

@@ -13,7 +13,8 @@ namespace P26s2.Tests
         const string Link = "/dev/ttyUSB0";
 
         // cls_Kal as a caller drives it (examples/KalExample): de-DE, as it reads decimal commas; timers set;
-        // the static calibrator index back at 0, where find_Kals reads its answers.
+        // the static calibrator index back at 0, where find_Kals reads its answers; a wait that does not end
+        // within a minute is cancelled (Abbruch), as a caller does.
         static void WithKal(Action<cls_Kal> test)
         {
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;
@@ -23,7 +24,8 @@ namespace P26s2.Tests
             cls_Kal.Akt_Kal = 0;
             try
             {
-                test(kal);
+                using (new Timer(_ => kal.Abbruch = true, null, 60000, Timeout.Infinite))
+                    test(kal);
             }
             finally
             {
@@ -40,24 +42,32 @@ namespace P26s2.Tests
             return Repo.OnPty(Link, "sh " + script);
         }
 
-        [Fact]
-        public void FindsTheCalibratorSetsAPressureZeroesAndVents()
+        static Process Kal200(string link, string range, string log)
+        {
+            return Repo.OnPty(link, "mono " + Path.Combine(Repo.Root, "stubs/Kal200/bin/Debug/net48/Kal200.exe") + " " + range + " " + log + " " + link);
+        }
+
+        // A calibrator takes the slot of its range: range 1 slot 0, range 10 slot 1.
+        [Theory]
+        [InlineData("10", 1, "5.5")]
+        [InlineData("1", 0, "0.5")]
+        public void FindsTheCalibratorSetsAPressureZeroesAndVents(string range, short slot, string soll)
         {
             string log = Path.GetTempFileName();
-            Process kal200 = Repo.OnPty(Link, "mono " + Path.Combine(Repo.Root, "stubs/Kal200/bin/Debug/net48/Kal200.exe") + " 10 " + log + " " + Link);
+            Process kal200 = Kal200(Link, range, log);
             try
             {
                 WithKal(kal =>
                 {
                     Assert.Equal("1;" + Link + " ", kal.find_Kals());
-                    Assert.Equal(1, kal.Mess_Kal);
-                    Assert.Equal(Link, kal.Kal_Pars[1].Com_Name);
-                    Assert.Equal(10.0, kal.Kal_Pars[1].MessB);
+                    Assert.Equal(slot, kal.Mess_Kal);
+                    Assert.Equal(Link, kal.Kal_Pars[slot].Com_Name);
+                    Assert.Equal(double.Parse(range), kal.Kal_Pars[slot].MessB);
 
-                    Assert.Equal(1, kal.select_Kal(kal.Mess_Kal, "5.5"));
+                    Assert.Equal(slot, kal.select_Kal(kal.Mess_Kal, soll));
                     Assert.False(kal.Abbruch);
-                    Assert.StartsWith("IP 5.5000", kal.Send_Kal_Befehl(1, "IP"));
-                    Assert.Equal(5.5, kal.Kal_Pars[1].Druck);
+                    Assert.StartsWith("IP " + soll + "000", kal.Send_Kal_Befehl(slot, "IP"));
+                    Assert.Equal(double.Parse(soll, CultureInfo.InvariantCulture), kal.Kal_Pars[slot].Druck);
                     Assert.True(kal.Nullieren());
                     Assert.True(kal.entlueften());
                 });
@@ -68,18 +78,53 @@ namespace P26s2.Tests
             }
             string[] cmds = File.ReadAllLines(log).Select(l => l.Substring(13, l.IndexOf(" -> ") - 13)).ToArray();
             cmds = cmds.Where((c, i) => c != "(opened)" && (i == 0 || c != cmds[i - 1])).ToArray();
-            Assert.Equal("RV, ?PB, MB, ?ST, >PP 100, >PS 5.5, MS, ?ST, IP, MZ, ?ST, >PZ 0, >PP 0, >PS 0, ME, ?ST", string.Join(", ", cmds));
+            Assert.Equal("RV, ?PB, MB, ?ST, >PP 100, >PS " + soll + ", MS, ?ST, IP, MZ, ?ST, >PZ 0, >PP 0, >PS 0, ME, ?ST", string.Join(", ", cmds));
+        }
+
+        // Calibrators of range 1 and 100 (slots 0 and 2): a set point of 50 vents the first and drives the second;
+        // zeroing and venting wait for both.
+        [Fact]
+        public void TwoCalibratorsInTheirRangeSlotsAreDrivenTogether()
+        {
+            string log1 = Path.GetTempFileName(), log100 = Path.GetTempFileName();
+            Process kal1 = Kal200(Link, "1", log1);
+            Process kal100 = Kal200("/dev/ttyUSB1", "100", log100);
+            try
+            {
+                WithKal(kal =>
+                {
+                    Assert.StartsWith("2;", kal.find_Kals());
+                    Assert.Equal(0, kal.Mess_Kal);
+                    Assert.Equal("/dev/ttyUSB1", kal.Kal_Pars[2].Com_Name);
+
+                    Assert.Equal(2, kal.select_Kal(kal.Mess_Kal, "50"));
+                    Assert.False(kal.Abbruch);
+                    Assert.True(kal.Nullieren());
+                    Assert.True(kal.entlueften());
+                });
+            }
+            finally
+            {
+                Repo.Stop(kal1, Link);
+                Repo.Stop(kal100, "/dev/ttyUSB1");
+            }
+            Assert.Contains(" MZ -> ", File.ReadAllText(log100));
+            Assert.Contains(" ME -> ", File.ReadAllText(log1));
         }
 
         [Fact]
         public void FindsNoneWithoutACalibrator()
         {
-            WithKal(kal =>
+            using (var dialogs = new Dialogs())
             {
-                Assert.Equal("0;", kal.find_Kals());
-                Assert.Equal(0, kal.Nr_of_Kals);
-                Assert.All(kal.Kal_Pars, p => Assert.Null(p.Com_Name));
-            });
+                WithKal(kal =>
+                {
+                    Assert.Equal("", kal.find_Kals());
+                    Assert.Equal(0, kal.Nr_of_Kals);
+                    Assert.All(kal.Kal_Pars, p => Assert.Null(p.Com_Name));
+                });
+                Assert.Equal(new[] { "kein angeschlossenes Kal200 gefunden\n\rProgramm wird geschlossen" }, dialogs.Messages);
+            }
         }
 
         // ?ST places: 0 pressure OK, 1 venting, 3 pressure built, 4 test, 5 set point, 6 zeroing

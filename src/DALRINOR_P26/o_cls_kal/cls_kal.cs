@@ -194,7 +194,8 @@ namespace P26s2
                 {
                 }
             }
-            if (Kal_Pars[0].Com_Name == "")
+            ser1.Close();    // Close connection (a port that timed out is still open)
+            if (Nr_of_Kals == 0)
             {
                 MessageBox.Show("kein angeschlossenes Kal200 gefunden\n\rProgramm wird geschlossen");
             }
@@ -325,11 +326,11 @@ namespace P26s2
             bool erg = false;
             string res = "";
             Akt_Kal = Mess_Kal;
-            while ((erg == false) && (!Abbruch) && (Akt_Kal > 0))
+            while ((erg == false) && (!Abbruch) && (Akt_Kal >= 0))
             {
                 if (Nr_of_Kals > 1)
                 {
-                    for (short y = 0; y < Nr_of_Kals; y++)
+                    for (short y = 0; y < 4; y++)
                     {
                         res = Write_to_Kal(y, "?ST");
                         System.Console.WriteLine(y.ToString() + ":" + res);
@@ -344,10 +345,10 @@ namespace P26s2
                 erg = true;
                 if (Nr_of_Kals > 1)
                 {
-                    for (short x = 0; x < Nr_of_Kals; x++)
+                    for (short x = 0; x < 4; x++)
                     {
                         System.Windows.Forms.Application.DoEvents();
-                        if (Chk_Str[x][B_Nummer] != State)
+                        if ((Kal_Pars[x].Com_Name != null) && (Chk_Str[x][B_Nummer] != State))
                         {
                             erg = false;
                         }
@@ -355,7 +356,7 @@ namespace P26s2
                 }
                 else
                 {
-                    if (Mess_Kal > 0)
+                    if (Mess_Kal >= 0)
                     {
                         if (Chk_Str[Mess_Kal][B_Nummer] != State)
                         {
@@ -402,7 +403,7 @@ namespace P26s2
                 Act_Kal = Set_Kal;
                 if (Nr_of_Kals > 1)
                 {
-                    for (short x = 0; x < Nr_of_Kals; x++)
+                    for (short x = 0; x < 4; x++)
                     {
                         Write_to_Kal(x, "MB");
                         System.Console.WriteLine(x.ToString() + ":MB");
@@ -460,7 +461,7 @@ namespace P26s2
             string res = "";
             if (Nr_of_Kals > 1)
             {
-                for (short y = 0; y < Nr_of_Kals; y++)
+                for (short y = 0; y < 4; y++)
                 {
                     res = Send_Kal_Befehl(y, "MZ");
                     System.Console.WriteLine(y.ToString() + ",MZ:" + res);
@@ -483,7 +484,7 @@ namespace P26s2
 
             if (Nr_of_Kals > 1)
             {
-                for (short s = (short)(Nr_of_Kals - 1); s >= 0; s--)
+                for (short s = 3; s >= 0; s--)
                 {
                     Thread.Sleep(10);
                     res = Write_to_Kal(s, "ME");
@@ -492,17 +493,17 @@ namespace P26s2
                         Thread.Sleep(500);
                     }
                 }
-                for (short s = (short)(Nr_of_Kals - 1); s >= 0; s--)
+                for (short s = 3; s >= 0; s--)
                 {
                     Thread.Sleep(10);
                     res = Write_to_Kal(s, ">PS 0");
                 }
-                for (short s = (short)(Nr_of_Kals - 1); s >= 0; s--)
+                for (short s = 3; s >= 0; s--)
                 {
                     Thread.Sleep(10);
                     res = Write_to_Kal(s, ">PP 0");
                 }
-                for (short s = (short)(Nr_of_Kals - 1); s >= 0; s--)
+                for (short s = 3; s >= 0; s--)
                 {
                     Thread.Sleep(10);
                     res = Write_to_Kal(s, ">PZ 0");
@@ -525,7 +526,7 @@ namespace P26s2
         public string Send_Kal_Befehl(short Act_Kal, string Befehl)
         {
             Komm_State.SetAll(false);
-            if ((Act_Kal < Nr_of_Kals) || (Nr_of_Kals == 1)) Write_to_Kal(Act_Kal, Befehl);
+            if ((Act_Kal < 4) || (Nr_of_Kals == 1)) Write_to_Kal(Act_Kal, Befehl);
             return Last_Kal_Answer;
 
         }
