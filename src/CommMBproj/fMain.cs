@@ -33,7 +33,7 @@ namespace P26s2
                 case unitList.mph:          return 6;
                 case unitList.f_s:          return 7;
                 case unitList.f_min:        return 8;
-                case unitList.km_h:         return 4;
+                case unitList.km_h:         return 9;
             }
             return 0;
         }

@@ -414,7 +414,7 @@ namespace P26s2
             {
                 //Dynamische Druckkompensation wird verwendet
 
-                cbPTComp.SelectedIndex = 2;
+                cbPTComp.SelectedIndex = Math.Min(2, cbPTComp.Items.Count - 1);
             }
             else if ((Device.parameter.user.configFlagsUser & ((UInt64)1 << 8)) != 0)
             {
@@ -740,6 +740,12 @@ namespace P26s2
             else if (cbRelay2Unit.SelectedIndex == cbRelay2Unit.Items.IndexOf(Language.GetText("TemperatureSensor")))
             {
                 Language.Relais2OutputType = SelectedOutputType.Temperature;
+                tbRelay2Value.Text = Device.parameter.user.warnLevel_R2.ToString();
+                tbRelay2Hyster.Text = Device.parameter.user.warnHyst_R2.ToString();
+            }
+            else if (cbRelay2Unit.SelectedIndex == cbRelay2Unit.Items.IndexOf(Language.GetText("AbsolutePressure")))
+            {
+                Language.Relais2OutputType = SelectedOutputType.AbsolutePressure;
                 tbRelay2Value.Text = Device.parameter.user.warnLevel_R2.ToString();
                 tbRelay2Hyster.Text = Device.parameter.user.warnHyst_R2.ToString();
             }

@@ -103,18 +103,23 @@ namespace P26s2.Tests
         [InlineData(null, null, "Invalid or corrupted firmware file")]
         public void FilesTheToolCannotTakeAreRefused(string minPC, string maxPC, string message)
         {
-            WriteHwu(3000, minPC, maxPC);
-            if (minPC == null && maxPC == null)
-            {
-                using (FileStream f = File.OpenWrite(HwuPath))
-                    f.SetLength(f.Length / 2);
-            }
             using (var ui = new Ui())
             {
+                // a good file chosen and its warning confirmed first: the refused one takes its place
+                WriteHwu(3000, null, null);
+                Select(ui);
+                ui.Get<CheckBox>("cbConfirmWarning").Checked = true;
+                WriteHwu(3000, minPC, maxPC);
+                if (minPC == null && maxPC == null)
+                {
+                    using (FileStream f = File.OpenWrite(HwuPath))
+                        f.SetLength(f.Length / 2);
+                }
                 Select(ui);
                 Assert.Equal(new[] { message }, ui.Messages);
                 Assert.NotEqual(HwuPath, ui.Get<Label>("lbSelectedFilePath").Text);
                 Assert.False(ui.Get<CheckBox>("cbConfirmWarning").Enabled);
+                Assert.False(ui.Get<CheckBox>("cbConfirmWarning").Checked);
             }
         }
 

@@ -72,6 +72,12 @@ namespace P26s2.Tests
                 Assert.InRange(points.First().XValue, -1200, -1190);
                 Assert.InRange(points.Last().XValue, 1190, 1200);
                 Assert.All(points, p => Assert.Equal(2 * Math.Sign(p.XValue) * Math.Sqrt(Math.Abs(p.XValue)), p.YValues[0], 2));
+                // shown in mbar with a 10 % dead band (100 Pa, 1 mbar): zero inside it
+                ui.Get<ComboBox>("cbUnitD").SelectedIndex = 2;
+                ui.Get<TextBox>("tbSMU").Text = "10";
+                Assert.All(points, p => Assert.Equal(Math.Abs(p.XValue) <= 1 ? 0 : 20 * Math.Sign(p.XValue) * Math.Sqrt(Math.Abs(p.XValue)), p.YValues[0], 2));
+                ui.Get<TextBox>("tbSMU").Text = "0";
+                ui.Get<ComboBox>("cbUnitD").SelectedIndex = 0;
 
                 // 100 Pa measured with 30 m³/h: k = 30 / sqrt(100); the main timer, which goes on while the dialog
                 // is open, keeps the unsent edits
@@ -91,6 +97,11 @@ namespace P26s2.Tests
                 grid.Rows[1].Cells[0].Value = 500f;
                 grid.Rows[1].Cells[1].Value = 60f;
                 Assert.All(points, p => Assert.Equal(p.XValue < 500 ? 0.12 * p.XValue : 60 + 0.08 * (p.XValue - 500), p.YValues[0], 2));
+                // shown in mbar: the table, the axis and the curve go along
+                ui.Get<ComboBox>("cbUnitD").SelectedIndex = 2;
+                Assert.InRange(points.Last().XValue, 11.9, 12);
+                Assert.All(points, p => Assert.Equal(p.XValue < 5 ? 12 * p.XValue : 60 + 8 * (p.XValue - 5), p.YValues[0], 2));
+                ui.Get<ComboBox>("cbUnitD").SelectedIndex = 0;
 
                 ui.Call("bSendSettings_Click");
                 Assert.True(Input.Flag(t, 5) && Input.Flag(t, 6));
@@ -131,6 +142,13 @@ namespace P26s2.Tests
                 ui.Get<TextBox>("tbPTCNormPAbs").Text = "1000";
                 ui.Call("bSendSettings_Click");
                 Assert.True(!Input.Flag(t, 8) && Input.Flag(t, 9));
+
+                // a device with the static compensation only, whose set still asks for the dynamic one
+                ui.Get<ComboBox>("cbParSelect").SelectedItem = "configFlags";
+                ui.Get<TextBox>("tbParValue").Text = (Device.parameter.teach.configFlags & ~(1u << 16)).ToString();
+                ui.Call("bParSend_Click");
+                ui.Call("bReadSettings_Click");
+                Assert.Equal(new[] { 1, 2 }, new[] { ui.Get<ComboBox>("cbPTComp").SelectedIndex, ui.Get<ComboBox>("cbPTComp").Items.Count });
                 Assert.Equal(((int)TempSensor.mA4_20).ToString(), Input.User(t, "TempSensorType"));
                 Assert.Equal("1.5", Input.User(t, "tempOffset"));
                 Assert.Equal("-20", Input.User(t, "extTemperatureScale_0"));

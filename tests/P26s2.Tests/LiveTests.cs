@@ -63,6 +63,13 @@ namespace P26s2.Tests
                 ui.Get<NumericUpDown>("numScalPres").Value = 2;
                 ui.Tick();
                 Assert.Equal(new[] { all[0], all[2] }, Shown(ui, "pcIstwert"));
+
+                // derived readings that are not a number, from the first after clearing on: the pressure goes on
+                t.SetValues("pressure_pa=1,2,3,4,5,6,7,8\npressureDiffFilter_rad=NaN\n");
+                ui.Call("bIstwerteClear_Click");
+                for (int i = 0; i < 8; i++) ui.Tick();
+                Assert.Equal(8, ui.Get<List<decimal>>("pressureValues").Count);
+                Assert.Empty(ui.Get<List<decimal>>("derivedValues"));
             }
         }
 

@@ -106,6 +106,9 @@ namespace P26s2.Tests
                 ui.Get<ComboBox>("cbUnitTemp").SelectedIndex = (int)unitTemp.Fahrenheit;
                 ui.Get<ComboBox>("cbUOutUnit").SelectedIndex = 3;
                 Enter(ui, "tbUScaleUpper", "2000");
+                // the voltage output's range is fixed for the absolute pressure; the current output keeps its choice
+                Assert.False(ui.Get<GroupBox>("gbUOut0210").Visible);
+                Assert.True(ui.Get<GroupBox>("gbIOut0420").Visible);
                 ui.Call("bSendSettings_Click");
                 ui.Tick();
                 // 1013,25 hPa of 0..2000 hPa on 0..10 V; the current output stays on 250 Pa of 0..1000 Pa on 4..20 mA
@@ -123,6 +126,8 @@ namespace P26s2.Tests
                 // 68 °F of 32..212 °F; the current output on temperature keeps its 4..20 mA
                 Assert.Equal("2", ui.Get<TextBox>("tbCurrentVoltage").Text);
                 Assert.Equal("7,2", ui.Get<TextBox>("tbCurrentCurrent").Text);
+                ui.Get<ComboBox>("cbUOutUnit").SelectedIndex = 0;
+                Assert.True(ui.Get<GroupBox>("gbUOut0210").Visible);
             }
         }
 
@@ -166,6 +171,18 @@ namespace P26s2.Tests
                 Assert.Equal("1100", Stored(t, "saved.USER", "warnDelayOffMs_R2"));
                 Assert.Equal("150", Stored(t, "saved.USER", "lvzPulsOnDuration_MsRelay2"));
                 Assert.Equal("50", Stored(t, "saved.USER", "lvzPulsMinOffDuration_MsRelay2"));
+
+                // relay 2 on the absolute pressure (with the dynamic PT compensation): read back with its values
+                ui.Get<RadioButton>("rbRadVS").Checked = true;
+                Input.Pick(ui, "cbPTComp", 2);
+                unit2.SelectedIndex = unit2.Items.IndexOf(Language.GetText("AbsolutePressure"));
+                Enter(ui, "tbRelay2Value", "950");
+                Enter(ui, "tbRelay2Hyster", "10");
+                ui.Call("bSendSettings_Click");
+                Assert.True(Flag(t, 25));
+                Enter(ui, "tbRelay2Value", "123");
+                ui.Call("bReadSettings_Click");
+                Assert.Equal("950", ui.Get<TextBox>("tbRelay2Value").Text);
             }
         }
 

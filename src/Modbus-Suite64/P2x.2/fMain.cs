@@ -472,17 +472,21 @@ namespace P26s2
                     }
                     pcIstwertRad.Invalidate();
 
-                    List<decimal> valsDer = derivedValues.GetRange(startIndex, Math.Min(visibleValues, derivedValues.Count - startIndex));
-                    tbMinDer.Text = valsDer.Min().ToString();
-                    tbMaxDer.Text = valsDer.Max().ToString();
-                    orderedVals = valsDer.OrderBy(p => p);
-                    if (valsDer.Count > 2)
+                    //derived values can be fewer than pressure values (none while not a number, none before the flag was set)
+                    List<decimal> valsDer = derivedValues.GetRange(Math.Min(startIndex, derivedValues.Count), Math.Max(0, Math.Min(visibleValues, derivedValues.Count - startIndex)));
+                    if (valsDer.Count > 0)
                     {
-                        tbMedianDer.Text = ((orderedVals.ElementAt(valsDer.Count / 2) + orderedVals.ElementAt((valsDer.Count - 1) / 2)) / 2).ToString();
-                    }
-                    tbAvgDer.Text = Math.Round(valsDer.Average(), 4).ToString();
+                        tbMinDer.Text = valsDer.Min().ToString();
+                        tbMaxDer.Text = valsDer.Max().ToString();
+                        orderedVals = valsDer.OrderBy(p => p);
+                        if (valsDer.Count > 2)
+                        {
+                            tbMedianDer.Text = ((orderedVals.ElementAt(valsDer.Count / 2) + orderedVals.ElementAt((valsDer.Count - 1) / 2)) / 2).ToString();
+                        }
+                        tbAvgDer.Text = Math.Round(valsDer.Average(), 4).ToString();
 
-                    tbStdDevDer.Text = this.standardDeviation(valsDer).ToString();
+                        tbStdDevDer.Text = this.standardDeviation(valsDer).ToString();
+                    }
 
 
                     if((Device.parameter.user.configFlagsUser & (0x01 << 9)) == (0x01 << 9))

@@ -103,13 +103,15 @@ namespace P26s2
                 update.updateFile = ofdFirmware.FileName;
                 clsMetadata metadata;
 
+                // the file read replaces the firmware: none is selected until it is read and its version taken
+                cbConfirmWarning.Enabled = false;
+                cbConfirmWarning.Checked = false;
+                btUpdateFirmware.Enabled = false;
+                lbSelectedFilePath.Text = "-";
+
                 if (!update.readFirmwareFile(update.updateFile, out update.firmwareBytes, out metadata))
                 {
                     MessageBox.Show("Invalid or corrupted firmware file");
-                    cbConfirmWarning.Enabled = false;
-                    cbConfirmWarning.Checked = false;
-                    btUpdateFirmware.Enabled = false;
-                    lbSelectedFilePath.Text = "-";
                 }
                 else
                 {
@@ -446,6 +448,7 @@ namespace P26s2
             // if combobox select differential pressure
             if (cbUOutUnit.SelectedIndex == 0)
             {
+                this.gbUOut0210.Visible = true;
                 // configBits
                 Device.parameter.user.configFlagsUser &= (~0x0000001000000000ul) & UInt64.MaxValue;
                 Device.parameter.user.configFlagsUser &= (~0x0000002000000000ul) & UInt64.MaxValue;
@@ -460,6 +463,7 @@ namespace P26s2
             // if combobox select derived value
             if (cbUOutUnit.SelectedIndex == 1)
             {
+                this.gbUOut0210.Visible = true;
                 // configBits
                 Device.parameter.user.configFlagsUser |= 0x0000001000000000ul;
                 Device.parameter.user.configFlagsUser &= (~0x0000002000000000ul) & UInt64.MaxValue;
@@ -486,7 +490,7 @@ namespace P26s2
                     rbUOut210.Checked = true;
                 else
                     rbUOut010.Checked = true;
-                this.gbIOut0420.Visible = false;
+                this.gbUOut0210.Visible = false;
 
                 // check for valid values
                 tbUScale_TextChanged(null, null);
@@ -506,7 +510,7 @@ namespace P26s2
                     rbUOut210.Checked = true;
                 else
                     rbUOut010.Checked = true;
-                this.gbIOut0420.Visible = false;
+                this.gbUOut0210.Visible = false;
 
                 // check for valid values
                 tbUScale_TextChanged(null, null);

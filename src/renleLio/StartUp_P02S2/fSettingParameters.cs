@@ -358,8 +358,8 @@ namespace P26s2
 
                 for (double i = start; i <= end; i += (end - start) / Punkte == 0 ? 1 : (end - start) / Punkte)
                 {
-                    if (Math.Abs(i) <= nullRange)
-                        cRad.Series[0].Points.AddXY(i, 0);
+                    if (Math.Abs(ScaleToUserD((float)i)) <= nullRange)
+                        cRad.Series[0].Points.AddXY(ScaleToUserD((float)i), 0);
                     else
                         cRad.Series[0].Points.AddXY(ScaleToUserD((float)i), DeltaPtoRad(Convert.ToSingle(i), Device.parameter.user.kFactor));
                 }
@@ -416,7 +416,9 @@ namespace P26s2
                 Language.RangeRadMax = (float)PTCList.Rows[PTCList.Rows.Count - 1][1] + ((ScaleToUserD((float)Device.parameter.teach.range) * 1.2F) - (float)PTCList.Rows[PTCList.Rows.Count - 1][0]) * lastSlope;
                 #endregion
 
-
+                //the table, the dead band and the axis are in the shown unit
+                start = ScaleToUserD(start);
+                end = ScaleToUserD(end);
                 for (double i = start; i <= end; i = i + ((end - start) / Punkte == 0 ? 1 : (end - start) / Punkte))
                 {
                     //next dataset if i is grater or equal the current point of the list
