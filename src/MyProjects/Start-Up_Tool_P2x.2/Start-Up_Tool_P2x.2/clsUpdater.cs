@@ -15,7 +15,7 @@ namespace P26s2
 
         public bool createConfigArchive(string path, String serializedConfig, String metadata)
         {
-            using (FileStream fs = new FileStream(path, FileMode.Open))
+            using (FileStream fs = new FileStream(path, FileMode.Create))
             {
                 using (ZipArchive arch = new ZipArchive(fs, ZipArchiveMode.Create))
                 {
@@ -36,7 +36,7 @@ namespace P26s2
                     using (var entryStreamTxt = new StreamWriter(stream1.Open()))
 
                     {
-                        entryStreamTxt.Write(serializedConfig);
+                        entryStreamTxt.Write(metadata);
                     }
                 }
             }
@@ -47,7 +47,7 @@ namespace P26s2
         public bool readFirmwareFile(string path, out byte[] firmwareBytes, out clsMetadata metadata)
         {
             metadata = null;
-            using (FileStream fs = new FileStream(path, FileMode.Open))
+            using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
                 try
                 {
