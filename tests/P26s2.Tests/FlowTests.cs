@@ -142,6 +142,12 @@ namespace P26s2.Tests
                 ui.Get<TextBox>("tbPTCNormPAbs").Text = "1000";
                 ui.Call("bSendSettings_Click");
                 Assert.True(!Input.Flag(t, 8) && Input.Flag(t, 9));
+                Assert.Equal(((int)TempSensor.mA4_20).ToString(), Input.User(t, "TempSensorType"));
+                Assert.Equal("1.5", Input.User(t, "tempOffset"));
+                Assert.Equal("-20", Input.User(t, "extTemperatureScale_0"));
+                Assert.Equal("80", Input.User(t, "extTemperatureScale_20"));
+                Assert.Equal("288.15", Input.User(t, "radNormT"));
+                Assert.Equal("100000", Input.User(t, "radNormPAbs"));
 
                 // a device with the static compensation only, whose set still asks for the dynamic one
                 ui.Get<ComboBox>("cbParSelect").SelectedItem = "configFlags";
@@ -149,12 +155,6 @@ namespace P26s2.Tests
                 ui.Call("bParSend_Click");
                 ui.Call("bReadSettings_Click");
                 Assert.Equal(new[] { 1, 2 }, new[] { ui.Get<ComboBox>("cbPTComp").SelectedIndex, ui.Get<ComboBox>("cbPTComp").Items.Count });
-                Assert.Equal(((int)TempSensor.mA4_20).ToString(), Input.User(t, "TempSensorType"));
-                Assert.Equal("1.5", Input.User(t, "tempOffset"));
-                Assert.Equal("-20", Input.User(t, "extTemperatureScale_0"));
-                Assert.Equal("80", Input.User(t, "extTemperatureScale_20"));
-                Assert.Equal("288.15", Input.User(t, "radNormT"));
-                Assert.Equal("100000", Input.User(t, "radNormPAbs"));
             }
         }
 
