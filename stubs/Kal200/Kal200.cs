@@ -6,6 +6,7 @@
 // Usage: mono Kal200.exe <range> <logfile> [<port link to watch>]
 // Mono's SerialPort.ReadExisting waits ReadTimeout and throws when nothing is pending, and find_Kals calls it
 // right after Open: so when its port is first opened and nothing comes within 100 ms, it announces itself with its RV line.
+// The log file is created once the port is watched, so a caller that waits for it opens the port only then.
 using System;
 using System.Diagnostics;
 using System.Globalization;
@@ -28,17 +29,16 @@ namespace Kal200
         readonly double range;
         readonly double tol;
         readonly Stopwatch clock = Stopwatch.StartNew();
-        readonly StreamWriter log;
+        StreamWriter log;
         readonly Stream output = Console.OpenStandardOutput();
         string mode = "MB";
         double p, ps, pp = 100, pz;
         double last, zeroEnd, inTolSince = -1, lastRx = -1;
 
-        public Calibrator(double range, string logFile)
+        public Calibrator(double range)
         {
             this.range = range;
             tol = Math.Abs(range) * 0.001;
-            log = new StreamWriter(logFile, true) { AutoFlush = true };
         }
 
         static string F(double v)
@@ -183,12 +183,14 @@ namespace Kal200
         Timer announce;
 
         // Counts the opens of the port; 100 ms after a first open, if nothing came since, sends the RV line
-        public void WatchOpens(string port)
+        public void WatchOpens(string port, EventWaitHandle watching)
         {
             int fd = inotify_init();
-            if (fd < 0 || inotify_add_watch(fd, port, IN_OPEN | IN_CLOSE) < 0)
+            bool watched = fd >= 0 && inotify_add_watch(fd, port, IN_OPEN | IN_CLOSE) >= 0;
+            watching.Set();
+            if (!watched)
             {
-                log.WriteLine("cannot watch " + port + " for opens");
+                Console.Error.WriteLine("cannot watch " + port + " for opens");
                 return;
             }
             announce = new Timer(_ =>
@@ -226,8 +228,11 @@ namespace Kal200
                 Console.Error.WriteLine("usage: mono Kal200.exe <range> <logfile> [<port link>]");
                 return 2;
             }
-            var kal = new Calibrator(range, args[1]);
-            if (args.Length > 2) new Thread(() => kal.WatchOpens(args[2])) { IsBackground = true }.Start();
+            var kal = new Calibrator(range);
+            var watching = new ManualResetEvent(args.Length < 3);
+            if (args.Length > 2) new Thread(() => kal.WatchOpens(args[2], watching)) { IsBackground = true }.Start();
+            watching.WaitOne();
+            kal.log = new StreamWriter(args[1], true) { AutoFlush = true };
             kal.Serve(Console.OpenStandardInput());
             return 0;
         }

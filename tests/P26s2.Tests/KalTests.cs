@@ -42,9 +42,13 @@ namespace P26s2.Tests
             return Repo.OnPty(Link, "sh " + script);
         }
 
+        // The stand-in creates its log once it watches its port for opens; find_Kals needs it to by then.
         static Process Kal200(string link, string range, string log)
         {
-            return Repo.OnPty(link, "mono " + Path.Combine(Repo.Root, "stubs/Kal200/bin/Debug/net48/Kal200.exe") + " " + range + " " + log + " " + link);
+            File.Delete(log);
+            Process p = Repo.OnPty(link, "mono " + Path.Combine(Repo.Root, "stubs/Kal200/bin/Debug/net48/Kal200.exe") + " " + range + " " + log + " " + link);
+            for (int i = 0; i < 200 && !File.Exists(log); i++) Thread.Sleep(50);
+            return p;
         }
 
         // A calibrator takes the slot of its range: range 1 slot 0, range 10 slot 1.
