@@ -1,6 +1,6 @@
 // Stand-in for the P26/P29 differential pressure transmitter on its USB serial port: its firmware
 // (parameter sets, measured values, commands) and its bootloader (firmware update). It talks the line
-// protocol of src/Source/P26s2/Device.cs on stdin/stdout; run.sh puts it on a pseudo-terminal.
+// protocol of src/Device.cs on stdin/stdout; run.sh puts it on a pseudo-terminal.
 //
 // usage: mono Transmitter.exe <valuesfile> [<statefile>]
 // valuesfile, read afresh for each request, "name=value" lines ('#' starts a comment):

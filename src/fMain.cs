@@ -29,6 +29,15 @@ namespace P26s2
         private DataTable PTCList = new DataTable();
         private clsUpdater update = new clsUpdater();
 
+        public fMain()
+        {
+            InitializeComponent();
+            tsmiLangD.Click += (s, e) => SetCulture(LangType.D);
+            tsmiLangE.Click += (s, e) => SetCulture(LangType.E);
+            tsmiLangF.Click += (s, e) => SetCulture(LangType.F);
+            tsmiLangI.Click += (s, e) => SetCulture(LangType.I);
+        }
+
         private void fMain_Load(object sender, EventArgs e)
         {
             PTCList.Columns.Add("Druck", typeof(float));
