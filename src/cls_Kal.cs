@@ -409,10 +409,10 @@ namespace P26s2
                         System.Console.WriteLine(x.ToString() + ":MB");
                     }
                 }
-                else Write_to_Kal((short)Set_Kal, "MB");
+                else Write_to_Kal(Set_Kal, "MB");
                 erg = check_AllPModes(1, '0');
-                res = Write_to_Kal((short)Set_Kal, PP);
-                res = Write_to_Kal((short)Set_Kal, ">PS " + Convert.ToString(Soll).Replace(',', '.'));
+                res = Write_to_Kal(Set_Kal, PP);
+                res = Write_to_Kal(Set_Kal, ">PS " + Convert.ToString(Soll).Replace(',', '.'));
                 T2_Cnt = 0;
                 T2_Flag = false;
                 timer2.Start();
@@ -422,7 +422,7 @@ namespace P26s2
                 }
             }
             if (Soll != 0) Not_Null = true;
-            res = Write_to_Kal((short)Set_Kal, "MS");
+            res = Write_to_Kal(Set_Kal, "MS");
             T2_Cnt = 10;
             T2_Flag = false;
             timer2.Start();
@@ -471,7 +471,7 @@ namespace P26s2
             }
             else
             {
-                res = Send_Kal_Befehl((short)Mess_Kal, "MZ");
+                res = Send_Kal_Befehl(Mess_Kal, "MZ");
                 erg = check_AllPModes(4, '1');
                 erg = check_AllPModes(4, '0');
             }
@@ -511,13 +511,13 @@ namespace P26s2
             }
             else
             {
-                Write_to_Kal((short)Mess_Kal, ">PZ 0");
+                Write_to_Kal(Mess_Kal, ">PZ 0");
                 Thread.Sleep(10);
-                Write_to_Kal((short)Mess_Kal, ">PP 0");
+                Write_to_Kal(Mess_Kal, ">PP 0");
                 Thread.Sleep(10);
-                Write_to_Kal((short)Mess_Kal, ">PS 0");
+                Write_to_Kal(Mess_Kal, ">PS 0");
                 Thread.Sleep(10);
-                res = Write_to_Kal((short)Mess_Kal, "ME");
+                res = Write_to_Kal(Mess_Kal, "ME");
             }
             erg = check_AllPModes(0, '1');
             Not_Null = false;

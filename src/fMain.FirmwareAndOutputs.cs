@@ -649,7 +649,7 @@ namespace P26s2
         {
             if (cbRelay1Inverted.Checked)
             {
-                Device.parameter.user.configFlagsUser |= (ulong)0x0000000000004000ul;
+                Device.parameter.user.configFlagsUser |= 0x0000000000004000ul;
             }
             else
             {
@@ -661,7 +661,7 @@ namespace P26s2
         {
             if (cbRelay2Inverted.Checked)
             {
-                Device.parameter.user.configFlagsUser |= (ulong)0x0000000000008000ul;
+                Device.parameter.user.configFlagsUser |= 0x0000000000008000ul;
             }
             else
             {
@@ -699,7 +699,7 @@ namespace P26s2
                 }
                 if (rbRadSG.Checked)
                 {
-                    Device.parameter.user.unitRad = (int)0x00004000;
+                    Device.parameter.user.unitRad = 0x00004000;
                     Language.Edit("NameRad", Language.GetTextArray("Strömungssgeschwindigkeit"));
                     cbUnitRad.DataSource = Language.namesUnitSG;
                 }

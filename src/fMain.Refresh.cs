@@ -18,7 +18,7 @@ namespace P26s2
 
         private void button1_Click(object sender, EventArgs e)
         {
-            if (!Device.SendConfig((UInt32)((cbParParTeach.Checked ? Device.PAR_TEACH : 0) | (cbParParUser.Checked ? Device.PAR_USER : 0) | (cbParParLog.Checked ? Device.PAR_LOG : 0) | (cbParSwVer.Checked ? Device.PAR_SW_VER : 0)), true))
+            if (!Device.SendConfig((cbParParTeach.Checked ? Device.PAR_TEACH : 0) | (cbParParUser.Checked ? Device.PAR_USER : 0) | (cbParParLog.Checked ? Device.PAR_LOG : 0) | (cbParSwVer.Checked ? Device.PAR_SW_VER : 0), true))
                 MessageBox.Show("Error");
         }
 
@@ -29,13 +29,13 @@ namespace P26s2
 
         private void button9_Click(object sender, EventArgs e)
         {
-            if (!Device.SendConfig((UInt32)((cbParParTeach.Checked ? Device.PAR_TEACH : 0) | (cbParParUser.Checked ? Device.PAR_USER : 0) | (cbParParLog.Checked ? Device.PAR_LOG : 0) | (cbParSwVer.Checked ? Device.PAR_SW_VER : 0)), false))
+            if (!Device.SendConfig((cbParParTeach.Checked ? Device.PAR_TEACH : 0) | (cbParParUser.Checked ? Device.PAR_USER : 0) | (cbParParLog.Checked ? Device.PAR_LOG : 0) | (cbParSwVer.Checked ? Device.PAR_SW_VER : 0), false))
                 MessageBox.Show("Error");
         }
 
         private void button10_Click(object sender, EventArgs e)
         {
-            if (!Device.SaveParameter((UInt32)((cbParParTeach.Checked ? Device.PAR_TEACH : 0) | (cbParParUserDefault.Checked ? Device.PAR_USER_DEFAULT : 0) | (cbParParUser.Checked ? Device.PAR_USER : 0) | (cbParParLog.Checked ? Device.PAR_LOG : 0) | (cbParSwVer.Checked ? Device.PAR_SW_VER : 0))))
+            if (!Device.SaveParameter((cbParParTeach.Checked ? Device.PAR_TEACH : 0) | (cbParParUserDefault.Checked ? Device.PAR_USER_DEFAULT : 0) | (cbParParUser.Checked ? Device.PAR_USER : 0) | (cbParParLog.Checked ? Device.PAR_LOG : 0) | (cbParSwVer.Checked ? Device.PAR_SW_VER : 0)))
                 MessageBox.Show("Error");
         }
 
@@ -268,7 +268,7 @@ namespace P26s2
         private void RefreshDataFields()
         {
             //Einheit Druck
-            cbUnitD.SelectedIndex = (int)Device.parameter.user.unit;
+            cbUnitD.SelectedIndex = Device.parameter.user.unit;
 
             Language.UnitD = Device.parameter.user.unit;
 
@@ -576,8 +576,8 @@ namespace P26s2
 
 
 
-            ((ChartArea)cRad.ChartAreas[0]).AxisX.Title = Language.GetText("EinheitDruck");
-            ((ChartArea)cRad.ChartAreas[0]).AxisY.Title = Language.GetText("EinheitRad");
+            cRad.ChartAreas[0].AxisX.Title = Language.GetText("EinheitDruck");
+            cRad.ChartAreas[0].AxisY.Title = Language.GetText("EinheitRad");
             #endregion
 
             #region Volume speed
@@ -608,14 +608,14 @@ namespace P26s2
             Language.NormRadOut = ((Device.parameter.user.configFlagsUser & (1 << 9)) != 0) && ((Device.parameter.user.configFlagsUser & (1 << 10)) != 0); //flag 9 && flag 10
 
             CheckUpdateTextBox(ref tbPTCNormT, Language.translateFromKelvin(Device.parameter.user.radNormT));
-            tbPTCNormPAbs.Text = ((float)(Device.parameter.user.radNormPAbs) / (float)100.0f).ToString();
+            tbPTCNormPAbs.Text = (Device.parameter.user.radNormPAbs / 100.0f).ToString();
 
-            tbStaticPAbs.Text = ((float)(Device.parameter.user.staticPtCompPressure_hPa) / (float)100.0f).ToString();
+            tbStaticPAbs.Text = (Device.parameter.user.staticPtCompPressure_hPa / 100.0f).ToString();
 
             #endregion
 
             tbTempOffset.Text = Device.parameter.user.tempOffset.ToString();
-            CheckUpdateTextBox(ref tbFilter, (float)Device.parameter.user.filterMs);
+            CheckUpdateTextBox(ref tbFilter, Device.parameter.user.filterMs);
 
             cbAutoNull.Checked = (Device.parameter.user.zeroMs != 0);
             CheckUpdateTextBox(ref tbAutoNull, Convert.ToInt32(Device.parameter.user.zeroMs / 60000.0));

@@ -57,7 +57,7 @@ namespace P26s2
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x01000000;
 				if (cbRelay1.Checked)
 				{
-					Device.parameter.user.configFlagsUser |= (ulong)0x10000000;
+					Device.parameter.user.configFlagsUser |= 0x10000000;
 				}
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x4000000000;
 
@@ -73,7 +73,7 @@ namespace P26s2
 				Language.Relais1OutputType = SelectedOutputType.DerivedValue;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00040000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x04000000;
-				Device.parameter.user.configFlagsUser |= (ulong)0x00400000;
+				Device.parameter.user.configFlagsUser |= 0x00400000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x01000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x10000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x4000000000;
@@ -88,7 +88,7 @@ namespace P26s2
 			{
 				Language.Relais1OutputType = SelectedOutputType.DerivedValue;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x04000000;
-				Device.parameter.user.configFlagsUser |= (ulong)0x00040000;
+				Device.parameter.user.configFlagsUser |= 0x00040000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00400000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x01000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x10000000;
@@ -103,7 +103,7 @@ namespace P26s2
 			if (cbRelay1Unit.SelectedIndex == cbRelay1Unit.Items.IndexOf(Language.GetText("TemperatureSensor")))
 			{
 				Language.Relais1OutputType = SelectedOutputType.Temperature;
-				Device.parameter.user.configFlagsUser |= (ulong)0x04000000;
+				Device.parameter.user.configFlagsUser |= 0x04000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00040000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00400000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x01000000;
@@ -122,7 +122,7 @@ namespace P26s2
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x04000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00040000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00400000;
-				Device.parameter.user.configFlagsUser |= (ulong)0x01000000;
+				Device.parameter.user.configFlagsUser |= 0x01000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x10000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x4000000000;
 				if (autoUpdate == false)
@@ -140,7 +140,7 @@ namespace P26s2
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00400000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x01000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x10000000;
-				Device.parameter.user.configFlagsUser |= (ulong)0x4000000000;
+				Device.parameter.user.configFlagsUser |= 0x4000000000;
 				if (autoUpdate == false)
 				{
 					changed.Add(tbRelay1Value);
@@ -526,7 +526,7 @@ namespace P26s2
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x02000000;
 				if (cbRelay2.Checked)
 				{
-					Device.parameter.user.configFlagsUser |= (ulong)0x20000000;
+					Device.parameter.user.configFlagsUser |= 0x20000000;
 				}
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x8000000000;
 
@@ -542,7 +542,7 @@ namespace P26s2
 				Language.Relais2OutputType = SelectedOutputType.DerivedValue;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00080000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x08000000;
-				Device.parameter.user.configFlagsUser |= (ulong)0x00800000;
+				Device.parameter.user.configFlagsUser |= 0x00800000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x02000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x20000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x8000000000;
@@ -557,7 +557,7 @@ namespace P26s2
 			{
 				Language.Relais2OutputType = SelectedOutputType.DerivedValue;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x08000000;
-				Device.parameter.user.configFlagsUser |= (ulong)0x00080000;
+				Device.parameter.user.configFlagsUser |= 0x00080000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00800000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x02000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x20000000;
@@ -572,7 +572,7 @@ namespace P26s2
 			if (cbRelay2Unit.SelectedIndex == cbRelay2Unit.Items.IndexOf(Language.GetText("TemperatureSensor")))
 			{
 				Language.Relais2OutputType = SelectedOutputType.Temperature;
-				Device.parameter.user.configFlagsUser |= (ulong)0x08000000;
+				Device.parameter.user.configFlagsUser |= 0x08000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00080000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00800000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x02000000;
@@ -591,7 +591,7 @@ namespace P26s2
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x08000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00080000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00800000;
-				Device.parameter.user.configFlagsUser |= (ulong)0x02000000;
+				Device.parameter.user.configFlagsUser |= 0x02000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x20000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x8000000000;
 				if (autoUpdate == false)
@@ -609,7 +609,7 @@ namespace P26s2
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00800000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x02000000;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x20000000;
-				Device.parameter.user.configFlagsUser |= (ulong)0x8000000000;
+				Device.parameter.user.configFlagsUser |= 0x8000000000;
 				if (autoUpdate == false)
 				{
 					changed.Add(tbRelay2Value);
@@ -709,7 +709,7 @@ namespace P26s2
 
 		public void loadLVZ()
 		{
-			cbModeLVZ.SelectedIndex = (int)Device.parameter.user.lvzMode;
+			cbModeLVZ.SelectedIndex = Device.parameter.user.lvzMode;
 			tbPulseLVZ.Text = Device.parameter.user.lvzPulsStep.ToString();
 			if (((Device.parameter.teach.configFlags & 0x00001000) == 0x00001000) && ((Device.parameter.user.unitRad & 0x00004000) != 0x00004000) && ((Device.parameter.user.configFlagsUser & 0x00000020) == 0x00000020))
 			{

@@ -340,8 +340,8 @@ namespace P26s2
 
             if (rbRadKFactor.Checked)
             {
-                float start = (float)Device.parameter.teach.range * -1.2F;
-                float end = (float)Device.parameter.teach.range * 1.2F;
+                float start = Device.parameter.teach.range * -1.2F;
+                float end = Device.parameter.teach.range * 1.2F;
                 #region X-Axis
                 cRad.ChartAreas["ChartArea1"].AxisX.Minimum = ScaleToUserD(start);
                 cRad.ChartAreas["ChartArea1"].AxisX.Maximum = ScaleToUserD(end);
@@ -396,7 +396,7 @@ namespace P26s2
                 cRad.ChartAreas["ChartArea1"].AxisX.Maximum = ScaleToUserD(end);
                 #endregion
                 #region Y-Area
-                float StartYValue = (float)(float)PTCList.Rows[0][1] < (float)PTCList.Rows[PTCList.Rows.Count - 1][1] ?
+                float StartYValue = (float)PTCList.Rows[0][1] < (float)PTCList.Rows[PTCList.Rows.Count - 1][1] ?
                                          (float)PTCList.Rows[0][1] :
                                          (float)PTCList.Rows[PTCList.Rows.Count - 1][1];
                 float EndYValue = (float)PTCList.Rows[0][1] > (float)PTCList.Rows[PTCList.Rows.Count - 1][1] ?
@@ -412,8 +412,8 @@ namespace P26s2
                 cRad.ChartAreas["ChartArea1"].AxisY.Maximum = EndYValue;
                 cRad.ChartAreas["ChartArea1"].AxisY.Minimum = StartYValue;
 
-                Language.RangeRadMin = (float)PTCList.Rows[0][1] - ((float)PTCList.Rows[0][0] - ScaleToUserD((float)Device.parameter.teach.range) * -1.2F) * tempSlope;
-                Language.RangeRadMax = (float)PTCList.Rows[PTCList.Rows.Count - 1][1] + ((ScaleToUserD((float)Device.parameter.teach.range) * 1.2F) - (float)PTCList.Rows[PTCList.Rows.Count - 1][0]) * lastSlope;
+                Language.RangeRadMin = (float)PTCList.Rows[0][1] - ((float)PTCList.Rows[0][0] - ScaleToUserD(Device.parameter.teach.range) * -1.2F) * tempSlope;
+                Language.RangeRadMax = (float)PTCList.Rows[PTCList.Rows.Count - 1][1] + ((ScaleToUserD(Device.parameter.teach.range) * 1.2F) - (float)PTCList.Rows[PTCList.Rows.Count - 1][0]) * lastSlope;
                 #endregion
 
                 //the table, the dead band and the axis are in the shown unit

@@ -783,7 +783,7 @@ namespace P26s2
 
             if(truncate)
             {
-                float range = (float)Device.parameter.teach.range;
+                float range = Device.parameter.teach.range;
                 if (range < 100)
                     range = 100;
 
