@@ -72,7 +72,6 @@ namespace P26s2
 
                         ZipArchiveEntry stream1 = arch.GetEntry("metadata");
                         Stream reader1 = stream1.Open();
-                        StreamReader streamReader1 = new StreamReader(reader1);
                         try
 
                         {
@@ -80,7 +79,7 @@ namespace P26s2
                             XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
                             metadata = (clsMetadata)serializer.Deserialize(XmlReader.Create(reader1, settings));
                         }
-                        catch (Exception ce)
+                        catch (Exception)
                         {
                             firmwareBytes = null;
                             return false;

@@ -379,7 +379,6 @@ namespace P26s2
         private void bChangePassword_Click(object sender, EventArgs e)
         {
             fPasswordChange form = new fPasswordChange(Language.GetText("PasswordHeader"), Language.GetText("OKButtonText"), Language.GetText("PasswordText"));
-            string pw = "";
             if (form.ShowDialog(this) == DialogResult.OK)
             {
                 Device.parameter.user.password = form.password;

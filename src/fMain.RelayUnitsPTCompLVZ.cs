@@ -197,7 +197,6 @@ namespace P26s2
 		private void cbPTComp_SelectionChangeCommitted(object sender, System.EventArgs e)
 		{
 			int ixdis = 4;
-			int ixrel = 5;
 
 			gbIstPTComp.Visible = cbPTComp.SelectedIndex > 0;
 
@@ -206,7 +205,6 @@ namespace P26s2
             if (cbPTComp.SelectedIndex == 0)                        //PT-Kompensation deaktiviert
             {
                 ixdis = 2;	//PT-Kompensation deaktiviert
-                ixrel = 3;
 
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00000100;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00000200;
@@ -247,7 +245,6 @@ namespace P26s2
             else if (cbPTComp.SelectedIndex == 1)                        //== PT-Kompensation ==
             {
                 ixdis = 3;
-                ixrel = 4;
 
                 Device.parameter.user.configFlagsUser |= 0x00000100;
 				Device.parameter.user.configFlagsUser &= ~(ulong)0x00000200;

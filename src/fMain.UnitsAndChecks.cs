@@ -199,8 +199,6 @@ namespace P26s2
 
         private void colorPressureRelatedValues()
         {
-            Color col = Color.Orange;
-
             if (cbUOut.Checked &&
                 cbUOutUnit.SelectedIndex == cbUOutUnit.Items.IndexOf(Language.GetText("DifferentialPressure")))
             {
@@ -226,8 +224,6 @@ namespace P26s2
 
         private void colorOperatingModeRelatedValues()
         {
-            Color col = Color.Orange;
-
             if (tbRadKFactor.Visible) { changed.Add(tbRadKFactor); }
 
             if (cbUOut.Checked &&
@@ -255,8 +251,6 @@ namespace P26s2
 
         private void colorTemperatureRelatedValues()
         {
-            Color col = Color.Orange;
-
             if (cbUOut.Checked &&
               cbUOutUnit.SelectedIndex == cbUOutUnit.Items.IndexOf(Language.GetText("TemperatureSensor")))
             {
