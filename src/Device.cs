@@ -44,11 +44,6 @@ namespace P26s2
             public const UInt64 isP2x20 = 1UL << 11;
         }
 
-        public static class PU_UnitRadBits
-        {
-            public const UInt64 nanotemp = 1UL << 13;
-        }
-
         public const string Identity = "P2x.2";
         public const int BaudRate = 115200;
         public const int ProbeTimeoutMs = 300;

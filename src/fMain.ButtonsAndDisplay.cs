@@ -260,7 +260,7 @@ namespace P26s2 {
 
 				if (cbMode.SelectedIndex != 0) {
 					// set special texts according to mode and configured rad string
-					Language.NormRad = ((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normOutput) != 0 && (Device.parameter.user.unitRad & Device.PU_UnitRadBits.nanotemp) == 0);
+					Language.NormRad = ((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normOutput) != 0 && (Device.parameter.user.unitRad & (int)visoUnitRad.MassStream) == 0);
 					Language.NormRadOut = ((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normOutput) != 0 && (Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normRadOut) != 0);
 
 					String[] radKFactorText = ((String[]) Language.GetTextArray("RadKFactor").Clone());

@@ -391,12 +391,12 @@ namespace P26s2
             CheckBox cb = (sender as CheckBox);
             if (cb.Checked == false)
             {
-                Device.parameter.user.configFlagsUser &= (~0x0008ul) & UInt64.MaxValue;
+                Device.parameter.user.configFlagsUser &= ~Device.PC_CommandUserBits.protection;
             }
             else
             {
                 pwEntered = true;
-                Device.parameter.user.configFlagsUser |= 0x0008;
+                Device.parameter.user.configFlagsUser |= Device.PC_CommandUserBits.protection;
             }
         }
 
@@ -406,11 +406,11 @@ namespace P26s2
             CheckBox cb = (sender as CheckBox);
             if (cb.Checked == false)
             {
-                Device.parameter.user.configFlagsUser &= (~0x0010ul) & 0xFFFFFFFFFFFFFFFFul;
+                Device.parameter.user.configFlagsUser &= ~Device.PC_CommandUserBits.autoLogout;
             }
             else
             {
-                Device.parameter.user.configFlagsUser |= 0x0010;
+                Device.parameter.user.configFlagsUser |= Device.PC_CommandUserBits.autoLogout;
             }
         }
 
@@ -419,11 +419,11 @@ namespace P26s2
             CheckBox cb = (sender as CheckBox);
             if (cb.Checked == false)
             {
-                Device.parameter.user.configFlagsUser &= (~0x0004ul) & 0xFFFFFFFFFFFFFFFFul;
+                Device.parameter.user.configFlagsUser &= ~Device.PC_CommandUserBits.proofOut;
             }
             else
             {
-                Device.parameter.user.configFlagsUser |= 0x0004;
+                Device.parameter.user.configFlagsUser |= Device.PC_CommandUserBits.proofOut;
             }
         }
 
@@ -686,27 +686,27 @@ namespace P26s2
 
                 if (rbRadVS.Checked)
                 {
-                    Device.parameter.user.unitRad = 0x1000;
+                    Device.parameter.user.unitRad = (int)visoUnitRad.VolumeStream;
                     Language.Edit("NameRad", Language.GetTextArray("Volumenstrom"));
                     cbUnitRad.DataSource = Language.namesUnitVS;
                 }
                 if (rbRadMF.Checked)
                 {
-                    Device.parameter.user.unitRad = 0x2000;
+                    Device.parameter.user.unitRad = (int)visoUnitRad.MassStream;
                     Language.Edit("NameRad", Language.GetTextArray("Massenstrom"));
                     cbUnitRad.DataSource = Language.namesUnitMF;
                 }
                 if (rbRadSG.Checked)
                 {
-                    Device.parameter.user.unitRad = 0x00004000;
+                    Device.parameter.user.unitRad = (int)visoUnitRad.SpeedStream;
                     Language.Edit("NameRad", Language.GetTextArray("Strömungssgeschwindigkeit"));
                     cbUnitRad.DataSource = Language.namesUnitSG;
                 }
                 colorOperatingModeRelatedValues();
                 if (!rbRadPressure.Checked)
                 {
-                    Language.NormRad = (Device.parameter.user.configFlagsUser & 0x0000000000000200ul) != 0 && (Device.parameter.user.unitRad & 0x0001 << 13) == 0;
-                    Language.NormRadOut = (Device.parameter.user.configFlagsUser & 0x0000000000000200ul) != 0 && (Device.parameter.user.configFlagsUser & 0x0000000000000400ul) != 0;
+                    Language.NormRad = (Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normOutput) != 0 && (Device.parameter.user.unitRad & (int)visoUnitRad.MassStream) == 0;
+                    Language.NormRadOut = (Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normOutput) != 0 && (Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normRadOut) != 0;
 
                     string[] kFactorText = (string[])Language.GetTextArray("RadKFactor").Clone(); // Richtungsfaktor (Q = k * √∆p)
                     string[] tempUnits = Language.GetTextArray("NameRad");

@@ -97,7 +97,7 @@ namespace P26s2
                 string sensorTypeString = "P26";
                 int swVer = 0;
 
-				if ((Device.parameter.teach.configFlags & (1 << 11)) != 0)      //Check if P29
+				if ((Device.parameter.teach.configFlags & Device.PC_TeachConfigFlagsBits.isP2x20) != 0)      //Check if P29
 				{
 					sensorTypeString = "P29";
 				}
@@ -501,7 +501,7 @@ namespace P26s2
             lbUnitDerivedValue.Visible = cbRad.Checked;
 
             #region RadMode
-            if ((Device.parameter.user.unitRad & (1 << 12)) != 0)            //RadUnit_VS
+            if ((Device.parameter.user.unitRad & (int)visoUnitRad.VolumeStream) != 0)            //RadUnit_VS
             {
                 //Volume speed
                 if (!operatingModeChange)
@@ -513,7 +513,7 @@ namespace P26s2
                 cbUnitRad.DataSource = Language.namesUnitVS;
                 Language.Edit("NameRad", Language.GetTextArray("Volumenstrom"));
             }
-            else if ((Device.parameter.user.unitRad & (1 << 13)) != 0)       //RadUnit_MF
+            else if ((Device.parameter.user.unitRad & (int)visoUnitRad.MassStream) != 0)       //RadUnit_MF
             {
                 //Mass flow
                 if (!operatingModeChange)
@@ -525,7 +525,7 @@ namespace P26s2
                 cbUnitRad.DataSource = Language.namesUnitMF;
                 Language.Edit("NameRad", Language.GetTextArray("Massenstrom"));
             }
-            else if ((Device.parameter.user.unitRad & (1 << 14)) != 0)       //RadUnit_SG
+            else if ((Device.parameter.user.unitRad & (int)visoUnitRad.SpeedStream) != 0)       //RadUnit_SG
             {
                 //Flow speed
                 if (!operatingModeChange)
@@ -603,9 +603,9 @@ namespace P26s2
             tbPTCTempScalL.Text = Device.parameter.user.extTemperatureScale_0.ToString();
             tbPTCTempScalH.Text = Device.parameter.user.extTemperatureScale_20.ToString();
 
-            Language.NormRad = ((Device.parameter.user.configFlagsUser & (1 << 9)) != 0) && ((Device.parameter.user.unitRad & (1 << 13)) == 0); //Norm an flag 9 und unit bit 13
-            cbPTCNorm.Checked = ((Device.parameter.user.configFlagsUser & (1 << 10)) != 0);
-            Language.NormRadOut = ((Device.parameter.user.configFlagsUser & (1 << 9)) != 0) && ((Device.parameter.user.configFlagsUser & (1 << 10)) != 0); //flag 9 && flag 10
+            Language.NormRad = ((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normOutput) != 0) && ((Device.parameter.user.unitRad & (int)visoUnitRad.MassStream) == 0); //Norm an flag 9 und unit bit 13
+            cbPTCNorm.Checked = ((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normRadOut) != 0);
+            Language.NormRadOut = ((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normOutput) != 0) && ((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normRadOut) != 0); //flag 9 && flag 10
 
             CheckUpdateTextBox(ref tbPTCNormT, Language.translateFromKelvin(Device.parameter.user.radNormT));
             tbPTCNormPAbs.Text = (Device.parameter.user.radNormPAbs / 100.0f).ToString();
@@ -773,7 +773,7 @@ namespace P26s2
             if ((Device.parameter.user.configFlagsUser & ((UInt64)1 << 15)) != 0) cbRelay2Inverted.Checked = true;
             else cbRelay2Inverted.Checked = false;
 
-            cbRelay2FilterOn.Checked = ((Device.parameter.user.configFlagsUser & ((UInt64)1 << 17)) != 0);
+            cbRelay2FilterOn.Checked = ((Device.parameter.user.configFlagsUser & Device.PC_ConfigFlagsBits.filterRelay2) != 0);
             #endregion
 
             #region Einheiten Update

@@ -708,10 +708,10 @@ namespace P26s2
 		{
 			cbModeLVZ.SelectedIndex = Device.parameter.user.lvzMode;
 			tbPulseLVZ.Text = Device.parameter.user.lvzPulsStep.ToString();
-			if (((Device.parameter.teach.configFlags & 0x00001000) == 0x00001000) && ((Device.parameter.user.unitRad & 0x00004000) != 0x00004000) && ((Device.parameter.user.configFlagsUser & 0x00000020) == 0x00000020))
+			if (((Device.parameter.teach.configFlags & 0x00001000) == 0x00001000) && ((Device.parameter.user.unitRad & (int)visoUnitRad.SpeedStream) == 0) && ((Device.parameter.user.configFlagsUser & 0x00000020) == 0x00000020))
 			{
 				cbLVZ.Visible = true;
-				if (((Device.parameter.user.configFlagsUser & 0x20000000000) == 0x20000000000) || (Device.parameter.user.lvzMode != 0))
+				if (((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.LVZ) != 0) || (Device.parameter.user.lvzMode != 0))
 				{
 					cbLVZ.Checked = true;
 					if ((Device.parameter.user.configFlagsUser & 0x10000000000) == 0x10000000000)

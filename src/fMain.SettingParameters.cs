@@ -26,9 +26,9 @@ namespace P26s2
 
             if (!autoUpdate)
             {
-                if (rbRadVS.Checked) Device.parameter.user.unitRad = (ushort)(0x1000 + cbUnitRad.SelectedIndex);
-                else if (rbRadMF.Checked) Device.parameter.user.unitRad = (ushort)(0x2000 + cbUnitRad.SelectedIndex);
-                else if (rbRadSG.Checked) Device.parameter.user.unitRad = (ushort)(0x4000 + cbUnitRad.SelectedIndex);
+                if (rbRadVS.Checked) Device.parameter.user.unitRad = (ushort)((int)visoUnitRad.VolumeStream + cbUnitRad.SelectedIndex);
+                else if (rbRadMF.Checked) Device.parameter.user.unitRad = (ushort)((int)visoUnitRad.MassStream + cbUnitRad.SelectedIndex);
+                else if (rbRadSG.Checked) Device.parameter.user.unitRad = (ushort)((int)visoUnitRad.SpeedStream + cbUnitRad.SelectedIndex);
 
                 colorOperatingModeRelatedValues();
 

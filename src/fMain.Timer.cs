@@ -396,7 +396,7 @@ namespace P26s2
                     pbWarningVoltage.Visible = false;
                 }
 
-                if(!this.pwEntered && (Device.parameter.user.configFlagsUser & (0x01 << 3)) != 0)
+                if(!this.pwEntered && (Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.protection) != 0)
                 {
                     bool disPW = false;
                     if(this.QueryPassword(Device.BitIsSet_int64(26, Device.P26Status.status), ref disPW) == Device.parameter.user.password)

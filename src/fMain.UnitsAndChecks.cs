@@ -651,8 +651,8 @@ namespace P26s2
             if (rbRadVS.Checked)
             {
                 if(!autoUpdate) Device.parameter.user.unitRad = (int)visoUnitRad.VolumeStream;
-                Language.NormRad  = (Device.parameter.user.configFlagsUser & (1 << 9)) != 0 && (Device.parameter.user.unitRad & (int)visoUnitRad.MassStream) == 0;
-                Language.NormRadOut = (Device.parameter.user.configFlagsUser & (1 << 9)) != 0 && (Device.parameter.user.configFlagsUser & (1 << 10)) != 0;
+                Language.NormRad  = (Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normOutput) != 0 && (Device.parameter.user.unitRad & (int)visoUnitRad.MassStream) == 0;
+                Language.NormRadOut = (Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normOutput) != 0 && (Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normRadOut) != 0;
                 Language.Edit("NameRad", Language.GetTextArray("Volumenstrom"));
                 cbUnitRad.DataSource = Language.namesUnitVS;
             }
@@ -678,8 +678,8 @@ namespace P26s2
             if (rbRadMF.Checked)
             {
                 if (!autoUpdate)Device.parameter.user.unitRad = (int)visoUnitRad.MassStream;
-                Language.NormRad  = (Device.parameter.user.configFlagsUser & (1 << 9)) != 0 && (Device.parameter.user.unitRad & (int)visoUnitRad.MassStream) == 0;
-                Language.NormRadOut = (Device.parameter.user.configFlagsUser & (1 << 9)) != 0 && (Device.parameter.user.configFlagsUser & (1 << 10)) != 0;
+                Language.NormRad  = (Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normOutput) != 0 && (Device.parameter.user.unitRad & (int)visoUnitRad.MassStream) == 0;
+                Language.NormRadOut = (Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normOutput) != 0 && (Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normRadOut) != 0;
                 Language.Edit("NameRad", Language.GetTextArray("Massenstrom"));
                 cbUnitRad.DataSource = Language.namesUnitMF;
 
@@ -708,8 +708,8 @@ namespace P26s2
             if (rbRadSG.Checked)
             {
                 if (!autoUpdate)Device.parameter.user.unitRad = (int)visoUnitRad.SpeedStream;
-                Language.NormRad  = (Device.parameter.user.configFlagsUser & (1 << 9)) != 0 && (Device.parameter.user.unitRad & (int)visoUnitRad.MassStream) == 0;
-                Language.NormRadOut = (Device.parameter.user.configFlagsUser & (1 << 9)) != 0 && (Device.parameter.user.configFlagsUser & (1 << 10)) != 0;
+                Language.NormRad  = (Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normOutput) != 0 && (Device.parameter.user.unitRad & (int)visoUnitRad.MassStream) == 0;
+                Language.NormRadOut = (Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normOutput) != 0 && (Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.normRadOut) != 0;
                 Language.Edit("NameRad", Language.GetTextArray("Strömungssgeschwindigkeit"));
                 cbUnitRad.DataSource = Language.namesUnitSG;
             }
