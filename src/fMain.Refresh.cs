@@ -147,25 +147,25 @@ namespace P26s2
         private void refreshDeviceSettings()
         {
             // Flag für Farbwechsel way
-            if (((Device.parameter.user.configFlagsUser & (1u << 20)) == 0) && ((Device.parameter.user.configFlagsUser & (1u << 21)) == 0))
+            if (((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.colourInvertOutOfBounds) == 0) && ((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.colourInvertWarning) == 0))
             {
                 cbColourChange.SelectedIndex = 0;
             }
-            else if (((Device.parameter.user.configFlagsUser & (1u << 20)) != 0) && ((Device.parameter.user.configFlagsUser & (1u << 21)) == 0))
+            else if (((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.colourInvertOutOfBounds) != 0) && ((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.colourInvertWarning) == 0))
             {
                 cbColourChange.SelectedIndex = 1;
             }
-            else if (((Device.parameter.user.configFlagsUser & (1u << 20)) == 0) && ((Device.parameter.user.configFlagsUser & (1u << 21)) != 0))
+            else if (((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.colourInvertOutOfBounds) == 0) && ((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.colourInvertWarning) != 0))
             {
                 cbColourChange.SelectedIndex = 2;
             }
-            else if (((Device.parameter.user.configFlagsUser & (1u << 20)) != 0) && ((Device.parameter.user.configFlagsUser & (1u << 21)) != 0))
+            else if (((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.colourInvertOutOfBounds) != 0) && ((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.colourInvertWarning) != 0))
             {
                 cbColourChange.SelectedIndex = 3;
             }
 
             //Flag für Passwort zum Ändern der Einstellungen
-            if ((Device.parameter.user.configFlagsUser & (1u << 3)) == 0)
+            if ((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.protection) == 0)
             {
                 cbPasswordProtection.SelectedIndex = 0;
                 cPasswordProtection.Checked = false;
@@ -177,7 +177,7 @@ namespace P26s2
             }
 
             // Flag für Autom. Logout
-            if ((Device.parameter.user.configFlagsUser & (1u << 4)) == 0)
+            if ((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.autoLogout) == 0)
             {
                 cbAutoLogout.SelectedIndex = 0;
                 cAutoLogout.Checked = false;
@@ -191,7 +191,7 @@ namespace P26s2
             tbLogoutDelay.Text = ((Device.parameter.user.inactivityThreshold_ms) / 60000).ToString();
 
             //Flag für Überdruckschutz
-            if ((Device.parameter.user.configFlagsUser & (1u << 2)) == 0)
+            if ((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.proofOut) == 0)
             {
                 cbOverpressureProtection.SelectedIndex = 0;
                 cOverpressureProtection.Checked = false;

@@ -608,7 +608,7 @@ namespace P26s2
                 Device.ReadActualInternalValues();
 				Device.ReadLVZData();
 
-                if((Device.parameter.user.configFlagsUser & (0x01UL << 41)) != 0)
+                if((Device.parameter.user.configFlagsUser & Device.PC_CommandUserBits.LVZ) != 0)
                 {
                     double opHours = Device.lvzData.operatingTime_hours;
                     opHours += Device.lvzData.operatingTime_min / 60d;
