@@ -29,8 +29,14 @@ namespace P26s2.Tests
             if (File.Exists(link) || Directory.Exists(link)) File.Delete(link);
             var psi = new ProcessStartInfo("socat", $"PTY,link={link},raw,echo=0 \"EXEC:{command}\"") { UseShellExecute = false };
             Process p = Process.Start(psi);
-            for (int i = 0; i < 100 && !File.Exists(link); i++) Thread.Sleep(50);
+            WaitFor(link);
             return p;
+        }
+
+        // Waits up to 5 s for a file that a started program creates.
+        public static void WaitFor(string path)
+        {
+            for (int i = 0; i < 100 && !File.Exists(path); i++) Thread.Sleep(50);
         }
 
         public static void Stop(Process p, string link)

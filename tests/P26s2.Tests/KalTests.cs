@@ -47,7 +47,7 @@ namespace P26s2.Tests
         {
             File.Delete(log);
             Process p = Repo.OnPty(link, "mono " + Path.Combine(Repo.Root, "stubs/Kal200/bin/Debug/net48/Kal200.exe") + " " + range + " " + log + " " + link);
-            for (int i = 0; i < 200 && !File.Exists(log); i++) Thread.Sleep(50);
+            Repo.WaitFor(log);
             return p;
         }
 
