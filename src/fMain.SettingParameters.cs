@@ -316,7 +316,7 @@ namespace P26s2
                 Device.parameter.user.radScale_18 = ScaleToDeviceRad(radScaleValues[18]);
                 Device.parameter.user.radScale_19 = ScaleToDeviceRad(radScaleValues[19]);
                 refreshChartRad();
-                if (!autoUpdate) refreshAll();
+                if (!autoUpdate) BeginInvoke((MethodInvoker)refreshAll); // once the grid has ended a typed edit: refreshAll refills PTCList, whose row the grid is still committing
 
                 errorValues.Remove("RadListValue");
             }

@@ -31,6 +31,18 @@ namespace P26s2.Tests
             ui.Call(combo + "_SelectionChangeCommitted", box, EventArgs.Empty);
         }
 
+        // Types a value into a grid cell as the user's keys do, once the window has handled what came before:
+        // the cell made current, its edit begun, the text typed, the edit ended (as Tab or Enter does), then handled.
+        public static void Type(DataGridView grid, int row, int column, string text)
+        {
+            Application.DoEvents();
+            grid.CurrentCell = grid.Rows[row].Cells[column];
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = text;
+            grid.EndEdit();
+            Application.DoEvents();
+        }
+
         public static void Click(Control control)
         {
             typeof(Control).GetMethod("OnClick", Any).Invoke(control, new object[] { EventArgs.Empty });
@@ -94,8 +106,8 @@ namespace P26s2.Tests
                 ui.Get<RadioButton>("rbRadList").Checked = true;
                 ui.Get<NumericUpDown>("nudRadList").Value = 3;
                 DataGridView grid = ui.Get<DataGridView>("dgvPTCList");
-                grid.Rows[1].Cells[0].Value = 500f;
-                grid.Rows[1].Cells[1].Value = 60f;
+                Input.Type(grid, 1, 0, "500");
+                Input.Type(grid, 1, 1, "60");
                 Assert.All(points, p => Assert.Equal(p.XValue < 500 ? 0.12 * p.XValue : 60 + 0.08 * (p.XValue - 500), p.YValues[0], 2));
                 // shown in mbar: the table, the axis and the curve go along
                 ui.Get<ComboBox>("cbUnitD").SelectedIndex = 2;
