@@ -55,7 +55,7 @@ namespace P26s2
                     {
                         ZipArchiveEntry stream = arch.GetEntry("firmware.bin");
                         firmwareBytes = new byte[stream.Length];
-                        Stream reader = stream.Open();
+                        using Stream reader = stream.Open();
 
                         int totalRead = 0;
                         int bytesRead;
@@ -71,7 +71,7 @@ namespace P26s2
                         }
 
                         ZipArchiveEntry stream1 = arch.GetEntry("metadata");
-                        Stream reader1 = stream1.Open();
+                        using Stream reader1 = stream1.Open();
                         try
 
                         {
