@@ -421,6 +421,7 @@ namespace P26s2
                     Application.DoEvents();
                 }
             }
+            else return Set_Kal;    // kein Kal fuer diesen Solldruck
             if (Soll != 0) Not_Null = true;
             res = Write_to_Kal(Set_Kal, "MS");
             T2_Cnt = 10;

@@ -33,6 +33,13 @@ namespace KalExample
             Console.WriteLine("measuring calibrator: " + kal.Mess_Kal);
 
             short set = kal.select_Kal(kal.Mess_Kal, soll);
+            if (set >= kal.Kal_Pars.Length)
+            {
+                Console.WriteLine("select_Kal(" + soll + ") -> " + set + ", no calibrator for this set point");
+                kal.Close_Kals();
+                kal.reset_Timer();
+                return 1;
+            }
             bool reached = !kal.Abbruch;
             Console.WriteLine("select_Kal(" + soll + ") -> " + set + ", status " + kal.Kal_Pars[set].Status?.Trim() + (reached ? "" : ", set point not reached"));
             kal.Send_Kal_Befehl(set, "IP");
