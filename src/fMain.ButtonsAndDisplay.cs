@@ -117,8 +117,8 @@ namespace P26s2 {
 			if (!autoUpdate) {
 
 				float val = 0f;
-				CheckCopyFloatValue(ref tbPTCNormT, 1, 0f, true, Language.translateTemperature(-50), Language.translateTemperature(100), ref val, false);
-				Device.parameter.user.radNormT = (float) Language.translateToKelvin(val);
+				if (CheckCopyFloatValue(ref tbPTCNormT, 1, 0f, true, Language.translateTemperature(-50), Language.translateTemperature(100), ref val, false))
+					Device.parameter.user.radNormT = (float) Language.translateToKelvin(val);
 			}
 		}
 
@@ -126,8 +126,8 @@ namespace P26s2 {
 			if (!autoUpdate) {
 
 				float val = 0f;
-				CheckCopyFloatValue(ref tbPTCNormPAbs, .01, true, 40000f, 300000f, ref val);
-				Device.parameter.user.radNormPAbs = val;
+				if (CheckCopyFloatValue(ref tbPTCNormPAbs, .01, true, 40000f, 300000f, ref val))
+					Device.parameter.user.radNormPAbs = val;
 			}
 		}
 

@@ -218,7 +218,7 @@ namespace P26s2
                 }
 
 
-                if (cbRelay1UnitElements.IndexOf("TemperatureSensor") != -1)
+                if (cbRelay2UnitElements.IndexOf("TemperatureSensor") != -1)
                 {
                     if (cbRelay2Unit.SelectedIndex >= cbRelay2UnitElements.IndexOf("TemperatureSensor"))
                         cbRelay2Unit.SelectedItem = Language.GetText("DifferentialPressure");
@@ -257,7 +257,7 @@ namespace P26s2
                 }
 
 
-                if (cbRelay1UnitElements.IndexOf("AbsolutePressure") != -1)
+                if (cbRelay2UnitElements.IndexOf("AbsolutePressure") != -1)
                 {
                     if (cbRelay2Unit.SelectedIndex >= cbRelay2UnitElements.IndexOf("AbsolutePressure"))
                         cbRelay2Unit.SelectedItem = Language.GetText("DifferentialPressure");
