@@ -22,6 +22,8 @@ namespace P26s2
             if (!Device.ReadStatus())
             {
                 MessageBox.Show("Failed getting status from device");
+                timer1.Start();
+                return;
             }
 
             //check if in bootloader mode
@@ -34,7 +36,7 @@ namespace P26s2
                 }
 
                 Thread.Sleep(1000);
-                while(!Device.UsbDeviceConnected()) { } // wait until usb connection is confirmed
+                for (DateTime until = DateTime.Now.AddSeconds(10); !Device.UsbDeviceConnected() && DateTime.Now < until; ) Thread.Sleep(100); // wait until usb connection is confirmed, for up to 10 s
             }
             if (!Device.ReadStatus())
             {
@@ -63,9 +65,11 @@ namespace P26s2
 
 
 
+                    Size barSize;
+                    using (fProgressBar sizeBar = new fProgressBar("", "")) barSize = sizeBar.Size;
                     if (!Device.SendFirmware(update.firmwareBytes, Language.GetText("ProgressBarTitle"),
                    Language.GetText("lUpdateWarning"),
-                            new Point(this.Location.X + ((this.Width - new fProgressBar("", "").Width) / 2), this.Location.Y + ((this.Height - new fProgressBar("", "").Height) / 2))))
+                            new Point(this.Location.X + ((this.Width - barSize.Width) / 2), this.Location.Y + ((this.Height - barSize.Height) / 2))))
                     {
                         MessageBox.Show("Sending firmware failed");
                         return;
@@ -383,6 +387,7 @@ namespace P26s2
             {
                 Device.parameter.user.password = form.password;
             }
+            form.Dispose();
         }
 
         #region user settings events
@@ -618,8 +623,8 @@ namespace P26s2
             if (!autoUpdate)
             {
                 float tempScaled = 0;
-                CheckCopyFloatValue(ref this.tbStaticPAbs, 0.01, true, 40000, 300000, ref tempScaled);
-                Device.parameter.user.staticPtCompPressure_hPa = tempScaled;
+                if (CheckCopyFloatValue(ref this.tbStaticPAbs, 0.01, true, 40000, 300000, ref tempScaled))
+                    Device.parameter.user.staticPtCompPressure_hPa = tempScaled;
             }
         }
 

@@ -274,7 +274,7 @@ namespace P26s2
                     disPwForm.Location = new Point(this.Location.X + (this.Width - disPwForm.Width) / 2, this.Location.Y + (this.Height - disPwForm.Height) / 2);
                     Device.reset();
 
-                    while (!Device.UsbDeviceConnected()) { }
+                    for (DateTime until = DateTime.Now.AddSeconds(10); !Device.UsbDeviceConnected() && DateTime.Now < until; ) System.Threading.Thread.Sleep(100); // wait until usb connection is confirmed, for up to 10 s
 
                     disPwForm.update(30);
                     disPwForm.Show();
@@ -645,7 +645,6 @@ namespace P26s2
                                 Device.actualValues.currentTemperatureExt_mA.ToString() + "\tmA ext. In\t" +
                                 Math.Round(Device.actualValues.temperatureIntPcb_C_f, 1).ToString() + "\t°C internal \t" +
                                 Device.actualValues.temperatureIntCpu_C.ToString() + "\t°C CPU \t" +
-                                Device.actualValues.temperatureIntCpu_C.ToString() + "\t°C CPU \t" +
                                 Device.actualValues.voltageExt24V_mV.ToString() + "\tmV Versorgung\t" +
                                 Math.Round(Device.lvzData.flowSum,3).ToString() + "\tLVZ Summe\t" +
                                 Math.Round(Device.lvzData.flowSum_nextPulse,3).ToString() + "\tLVZ Summe next pulse\t");
@@ -826,7 +825,7 @@ namespace P26s2
             {
                 float range = Language.RangeRadMax;
 
-                range *= Convert.ToSingle(Language.ScaleD);
+                range *= ScaleRad;
 
                 int decPlaces = 3;
                 if (range < 2)
